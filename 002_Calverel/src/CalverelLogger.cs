@@ -1,0 +1,35 @@
+using Android.Util;
+using System;
+
+namespace Calverel
+{
+	// Used for platform dependent debugging information only.
+	public class CalverelLogger
+	{
+		const string LOG_TAG = "Calverel";
+
+		CalverelLogger()
+		{
+		}
+
+		public static void Error(object message, System.Exception exception = null)
+		{
+			Log.Error(LOG_TAG, (string)message, exception);
+		}
+
+		public static void Debug(object message, System.Exception exception = null)
+		{
+			Log.Debug(LOG_TAG, (string)message, exception);
+		}
+
+		public static void Fatal(object message, System.Exception exception = null)
+		{
+			Log.Error(LOG_TAG, (string)message, exception);
+		}
+
+		public static void Info(object message, System.Exception exception = null)
+		{
+			Log.Info(LOG_TAG, (string)message, exception);
+		}
+	}
+}
