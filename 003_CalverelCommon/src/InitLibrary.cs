@@ -21,11 +21,11 @@ namespace Calverel.Common
 		public static bool Logger (IEnumerable<Action<object, Exception>> errorDelegates, Action<object, Exception> debugDelegate, Action<object, Exception> fatalDelegate, Action<object, Exception> infoDelegate)
 		{
 			foreach (var del in errorDelegates) {
-				CalverelLogger.Error += del;
+				CalverelLogger.Error += del.Invoke;
 			}
-			CalverelLogger.Debug += debugDelegate;
-			CalverelLogger.Fatal += fatalDelegate;
-			CalverelLogger.Info += infoDelegate;
+			CalverelLogger.Debug += debugDelegate.Invoke;
+			CalverelLogger.Fatal += fatalDelegate.Invoke;
+			CalverelLogger.Info += infoDelegate.Invoke;
 			return true;
 		}
 

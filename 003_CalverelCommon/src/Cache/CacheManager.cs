@@ -576,7 +576,7 @@ namespace Calverel.Common.Cache
 
             try
             {
-                ExecuteNonQuery(query);
+                ExecuteNonQuery(query, provider.Parameters);
             }
             catch(Exception e)
             {
@@ -626,6 +626,11 @@ namespace Calverel.Common.Cache
             {
                 CalverelLogger.Error("GetEncryptionKeysFromCache", e);
             }
+        }
+
+        public void RemoveKeyFromCache(string fingerPrint)
+        {
+            Delete(KeysTable, FingerprintCacheKey + " = @fingerprint", new SqliteParameter("@fingerprint", fingerPrint));
         }
 
         /// <summary>
