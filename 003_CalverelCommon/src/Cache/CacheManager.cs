@@ -692,7 +692,8 @@ namespace Calverel.Common.Cache
                 {AuditMetadataCacheKey, GetEncryptedString(metadata)},
                 {AuditTimestampCacheKey, GetEncryptedString(timestamp)},
                 {AuditFileNameCacheKey, GetEncryptedString(fileName)},
-                {AuditHeaderVersionCacheKey, GetEncryptedString(headerVersion)}
+                {AuditHeaderVersionCacheKey, GetEncryptedString(headerVersion)},
+                {AuditUsernameCacheKey, GetEncryptedString(UsersCache.GetValue(UsersCache.Username))}
             };
 
             return Insert(AuditTable, values);
