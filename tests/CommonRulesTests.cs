@@ -72,7 +72,6 @@ namespace Tests
         {
             Assert.Equal("a%20b%2Bc%2F%C3%A9-_.~", CalverelRequest.PercentEncode("a b+c/é-_.~"));
 
-            InitLibrary.Request("consumer-key", "consumer-secret");
             var uri = new Uri("https://api.vault.example/v3/keys/file/fp?x=1");
             var header = XAuthAuthorizer.AuthorizeRequest("token", "token secret", "POST", uri, new Dictionary<string, string> { { "md", "a b" } });
 
@@ -85,7 +84,7 @@ namespace Tests
             signed["x"] = "1";
             var parameters = string.Join("&", signed.OrderBy(p => p.Key, StringComparer.Ordinal).Select(p => Uri.EscapeDataString(p.Key) + "=" + Uri.EscapeDataString(p.Value)));
             var signatureBase = "POST&" + Uri.EscapeDataString("https://api.vault.example/v3/keys/file/fp") + "&" + Uri.EscapeDataString(parameters);
-            var hmac = new HMACSHA1(Encoding.UTF8.GetBytes("consumer-secret&token%20secret"));
+            var hmac = new HMACSHA1(Encoding.UTF8.GetBytes("YOUR_CLIENT_SECRET&token%20secret"));
             Assert.Equal(Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes(signatureBase))), oauth["oauth_signature"]);
         }
 
@@ -198,12 +197,16 @@ namespace Tests
         {
             var changes = new List<string>();
             var prompts = new List<AccessManager.AccessType>();
-            InitLibrary.AccessManager(CalverelOfflineAccess.GetCurrentState, CalverelOfflineAccess.UserHasUnlockedCache, CalverelOfflineAccess.UserHasOpenedAFile,
-                (type, locked) => changes.Add(type + " " + locked));
+            AccessManager.AppStateHasChanged = (type, locked) => changes.Add(type + " " + locked);
             CalverelUnlocker.SetPromptToUnlockDelegate((type, priority) => prompts.Add(type));
             CommonSetup.SignIn(autoLogoff: "300");
             AutoLogoff.Timeout = 300;
-            UsersCache.SetValue(UsersCache.AutoLogoffLastOperation, DateTime.Now.AddMinutes(-6).ToString());
+            AccessManager.Unlock();
+            changes.Clear();
+            // Six minutes without activity, then the one-minute timer ticks.
+            const System.Reflection.BindingFlags hidden = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
+            typeof(AutoLogoff).GetField("_lastOperation", hidden).SetValue(null, DateTime.Now.AddMinutes(-6));
+            typeof(AutoLogoff).GetMethod("TimerCallback", hidden).Invoke(null, new object[] { null });
 
             Assert.Equal(AutoLogoff.State.Locked, AutoLogoff.CurrentState);
             Assert.True(AutoLogoff.IsLoggedOff);

@@ -20,6 +20,9 @@ namespace Tests
 
         public CommonSetup()
         {
+            var log = Path.Combine(Folder, "common.log");
+            Action<object, Exception> write = (message, e) => File.AppendAllText(log, message + " " + e + "\n");
+            InitLibrary.Logger(new[] { write }, write, write, write);
             InitLibrary.Json(
                 json => JObject.Parse(json).Properties().ToDictionary(p => p.Name, p => p.Value.Type == JTokenType.Null ? null : p.Value.ToString()),
                 json => (Dictionary<string, object>)ToPlain(JObject.Parse(json)),
@@ -27,8 +30,10 @@ namespace Tests
             InitLibrary.CacheManager((value, entropy) => "enc:" + value, (value, entropy) => value.Substring(4), 1, Path.Combine(Folder, "calverel_cache.s3db"));
             InitLibrary.Environment("Linux", "test-box", Folder, "1.0", null, null, null, null);
             InitLibrary.Udid("udid-1");
+            InitLibrary.Request("YOUR_CLIENT_ID", "YOUR_CLIENT_SECRET");
             InitLibrary.CalverelDataProtection(key => { });
             AccessManager.Init();
+            InitLibrary.AccessManager(CalverelOfflineAccess.GetCurrentState, CalverelOfflineAccess.UserHasUnlockedCache, CalverelOfflineAccess.UserHasOpenedAFile);
         }
 
         private static object ToPlain(JToken token)

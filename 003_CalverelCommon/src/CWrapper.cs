@@ -11,19 +11,19 @@ namespace Calverel.Common
         {
             [MarshalAs(UnmanagedType.LPStr)]
             public string encryptionKeySalt;
-            [MarshalAs(UnmanagedType.BStr)]
+            [MarshalAs(UnmanagedType.LPWStr)]
             public string email;
-            [MarshalAs(UnmanagedType.BStr)]
+            [MarshalAs(UnmanagedType.LPWStr)]
             public string udid;
-            [MarshalAs(UnmanagedType.BStr)]
+            [MarshalAs(UnmanagedType.LPWStr)]
             public string machineName;
             [MarshalAs(UnmanagedType.LPStr)]
             public string publicKey;
-            [MarshalAs(UnmanagedType.BStr)]
+            [MarshalAs(UnmanagedType.LPWStr)]
             public string publicKeyId;
-            [MarshalAs(UnmanagedType.BStr)]
+            [MarshalAs(UnmanagedType.LPWStr)]
             public string fileExtension;
-            [MarshalAs(UnmanagedType.BStr)]
+            [MarshalAs(UnmanagedType.LPWStr)]
             public string team;
         };
         #endregion
