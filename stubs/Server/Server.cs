@@ -87,7 +87,17 @@ namespace Server
                 }
             }
 
-            if (path == "/oauth/access_token" || path == "/otp/send_code")
+            if (path == "/accounts/device_registration/")
+            {
+                CheckSignature(request, form, null);
+                if (_data["accounts"].Any(a => (string)a["username"] == form["x_auth_username"]))
+                {
+                    throw new Failure(403, "22 user name already exists");
+                }
+                ((JArray)_data["accounts"]).Add(new JObject { { "username", form["x_auth_username"] }, { "password", form["x_auth_password"] }, { "team", ((JObject)_data["teams"]).Properties().First().Name } });
+                File.WriteAllText(_dataFile, _data.ToString());
+            }
+            if (path == "/oauth/access_token" || path == "/otp/send_code" || path == "/accounts/device_registration/")
             {
                 return AccessToken(request, form, path == "/otp/send_code");
             }
