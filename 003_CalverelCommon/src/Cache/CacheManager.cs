@@ -83,8 +83,8 @@ namespace Calverel.Common.Cache
         private const string AuditTable = "audit";
 
         /// <summary>
-        /// The fingerprint is stored as given, while metadata, timestamp, file name and header
-        /// version are stored encrypted and decrypted again in ReportAudit.
+        /// The fingerprint is stored as given, while metadata, timestamp, file name, header
+        /// version and the signed-in user are stored encrypted and decrypted again in ReportAudit.
         /// </summary>
         private const string AuditFingerprintCacheKey = "audit_fingerprint";
         private const string AuditMetadataCacheKey = "audit_metadata";
