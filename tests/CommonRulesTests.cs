@@ -29,7 +29,10 @@ namespace Tests
         private static WebException Answer(int status, string body)
         {
             var listener = new HttpListener();
-            var port = new Random().Next(20000, 40000);
+            var free = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            var port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
             listener.Start();
             listener.BeginGetContext(result =>

@@ -155,6 +155,8 @@ namespace Tests
         [Fact]
         public void BlockedDeviceIsSignedOut()
         {
+            var signedOut = new ManualResetEventSlim();
+            InitLibrary.Environment("Linux", "test-box", setup.Folder, "1.0", null, signedIn => signedOut.Set(), null, null);
             Assert.Equal(CalverelResult.Success, SignIn(User("ann@example.com")));
             var data = JObject.Parse(File.ReadAllText(server.DataFile));
             data["blocked_devices"] = new JArray("udid-1");
@@ -162,10 +164,7 @@ namespace Tests
             try
             {
                 Assert.Equal(CalverelResult.DeviceBlocked, SignIn(User("ann@example.com")));
-                for (var i = 0; i < 50 && UsersCache.IsLoggedIn; i++)
-                {
-                    Thread.Sleep(100);
-                }
+                Assert.True(signedOut.Wait(10000));
                 Assert.Null(UsersCache.GetValue(UsersCache.Username));
             }
             finally
