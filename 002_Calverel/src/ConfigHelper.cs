@@ -53,7 +53,7 @@ namespace Calverel
 		void ReadPreferencesFromPreferencesFile()
 		{
 			Context context = Application.Context;
-			stagingEnabled = System.Convert.ToBoolean (context.GetString (Resource.String.ServerStaging));
+			stagingEnabled = context.Resources.GetBoolean (Resource.Boolean.stagingEnabled);
 		}
 	}
 }

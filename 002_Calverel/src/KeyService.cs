@@ -69,7 +69,7 @@ namespace Calverel
             Service context = binder.Service;
 
             NotificationCompat.Builder notificationBuilder = new NotificationCompat.Builder(context);
-            notificationBuilder.SetSmallIcon(Resource.Drawable.locked_icon);
+            notificationBuilder.SetSmallIcon(Resource.Drawable.icon);
             Notification notification2 = notificationBuilder.Build();
 
             Intent logoffIntent = new Intent(context, typeof(SignInActivity));

@@ -47,7 +47,7 @@ namespace Calverel
 		{
 			base.OnCreate (bundle);
 			SetupArgumentsFromIntent ();
-			SetContentView(Resource.Layout.PinCodeLayout);
+			SetContentView(Resource.Layout.PinCode);
 			SetupViews ();
 		}
 
@@ -90,7 +90,7 @@ namespace Calverel
 		{
 			pinCodeField = FindViewById<EditText> (Resource.Id.pinCodeField);
 			pinCodeField.AfterTextChanged += PinCodeField_AfterTextChanged;
-			devicePinInfoLabel = FindViewById<TextView> (Resource.Id.deviceInfoLabel);
+			devicePinInfoLabel = FindViewById<TextView> (Resource.Id.devicePinInfoLabel);
 			devicePinInfoLabel.Focusable = false;
 
 			ConfigureUIInfoLabels ();

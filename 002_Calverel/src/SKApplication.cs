@@ -8,6 +8,7 @@ using Calverel.Common;
 
 namespace Calverel
 {
+    [Application(Label = "@string/appName")]
     public class SKApplication : Application
     {
         /// <summary>

@@ -7,7 +7,6 @@ using Android.Content.PM;
 using Android.OS;
 using Android.Runtime;
 using Android.Text;
-using Android.Text.Method;
 using Android.Views;
 using Android.Views.InputMethods;
 using Android.Widget;
@@ -18,6 +17,9 @@ using Calverel.Common;
 
 namespace Calverel
 {
+	[Activity (Label = "@string/appName", MainLauncher = true, ScreenOrientation = ScreenOrientation.Portrait)]
+	[IntentFilter (new[] { Intent.ActionView }, Categories = new[] { "android.intent.category.DEFAULT" }, DataScheme = "file", DataHost = "*", DataPathPattern = @".*\.calverel")]
+	[IntentFilter (new[] { Intent.ActionView }, Categories = new[] { "android.intent.category.DEFAULT" }, DataScheme = "content", DataMimeType = "*/*")]
 	public class SignInActivity : SKActivity
 	{
 		public static string autoOpenFilePath;
@@ -89,7 +91,9 @@ namespace Calverel
 				string computer = EnvironmentHelper.GetComputerName();
 				string calverelFileCacheDir = EnvironmentHelper.GetCalverelFileCacheFolder();
 
-				Common.InitLibrary.Environment(os, computer, calverelFileCacheDir, EnvironmentHelper.AppVersionString);
+				Common.InitLibrary.Environment(os, computer, calverelFileCacheDir, EnvironmentHelper.AppVersionString, null, null, null, null);
+				Common.InitLibrary.MessageBox(CalverelMessageBox.ShowBox, CalverelMessageBox.ShowBox, CalverelMessageBox.ShowBox);
+				APIHelper.InvalidateKeysCache = KeysCache.Clear;
 
 				Common.InitLibrary.ShowLoginScreen += CalverelLogin.ShowLoginScreen;
 

@@ -12,13 +12,14 @@ namespace Calverel
 {
 
 	[Activity (Label = "@string/appName", ScreenOrientation = ScreenOrientation.Portrait, ConfigurationChanges = ConfigChanges.KeyboardHidden, NoHistory = true)]			
+	[IntentFilter (new[] { Intent.ActionView }, Categories = new[] { "android.intent.category.DEFAULT", "android.intent.category.BROWSABLE" }, DataScheme = "com.calverel.calverel", DataHost = "sso", DataPath = "/login")]
 	public class SingleSignOnActivity : Activity
 	{
 		#region Lifecycle
 		protected override void OnCreate (Bundle bundle)
 		{
 			base.OnCreate (bundle);
-			SetContentView (Resource.Layout.SingleSignOnLayout);
+			SetContentView (Resource.Layout.SingleSignOn);
 
 			HandleSingleSignOnRedirect ();
 		}

@@ -35,7 +35,7 @@ namespace Calverel{
 		protected override void OnCreate (Bundle savedInstanceState)
 		{
 			base.OnCreate (savedInstanceState);
-			SetContentView(Resource.Layout.TwoFactorAuthenticationLayout);
+			SetContentView(Resource.Layout.TwoFactorAuthentication);
 			SetupViews ();
 		}
 

@@ -47,7 +47,7 @@ namespace Calverel
                 string message = $"Offline access is limited to {TimeSpan.FromSeconds(Convert.ToInt32(UsersCache.GetValue(UsersCache.CacheLifetime))).TotalHours} hours. Please reconnect to the Internet to allow further access.";
                 CalverelMessageBox.ShowBox(message, Path.GetFileName(filename), "Offline Access Unavailable", "Dismiss");
             }
-            else if (state == CalverelOfflineAccess.State.OutsideWorkingHours || AutoLogoff.CurrentState == AutoLogoff.State.Active)
+            else if (state == CalverelOfflineAccess.State.OutsideWorkingHours || AutoLogoff.CurrentState == AutoLogoff.State.Locked)
             {
                 Android.App.Activity currentActivity = ((SKApplication)Android.App.Application.Context).getCurrentActivity();
                 // Outside working hours is treated as the offline prompt, not a logoff, so it

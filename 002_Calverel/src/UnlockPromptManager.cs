@@ -23,7 +23,7 @@ namespace Calverel
         /// Only validates the type; unsupported types are logged and throw, supported ones do
         /// nothing.
         /// </summary>
-        public static void Prompt(AccessManager.AccessType type, CalverelUnlocker.PromptPriority priority = CalverelUnlocker.PromptPriority.SAME)
+        public static void Prompt(AccessManager.AccessType type, CalverelUnlocker.PromptPriority priority = CalverelUnlocker.PromptPriority.Normal)
         {
             lock (Lock)
             {

@@ -52,6 +52,9 @@ namespace Calverel.Common
 
         private static readonly Dictionary<int, Message> Messages = new Dictionary<int, Message>
         {
+            { CalverelResult.EmptyUserName, new Message("Sign In Failed", "Please enter your email address.") },
+            { CalverelResult.EmailNotValid, new Message("Sign In Failed", "Please enter a valid email address.") },
+            { CalverelResult.EmptyPassword, new Message("Sign In Failed", "Please enter your password.") },
             { CalverelResult.InvalidUserNameOrPassword, new Message("Sign In Failed", "The email or password you entered is incorrect.") },
             { CalverelResult.TwoFactorTokenRequired, new Message("Verification Required", "Please enter the verification code sent to your phone.") },
             { CalverelResult.TwoFactorInvalidToken, new Message("Invalid Code", "The verification code you entered is invalid. Please try again.") },
