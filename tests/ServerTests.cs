@@ -17,6 +17,8 @@ namespace Tests
         private readonly int port;
         private Process process;
 
+        public string Url => "http://127.0.0.1:" + port;
+
         public ServerProcess()
         {
             File.Copy(Path.Combine(Repo.Root, "stubs", "Server", "accounts.json"), DataFile);
@@ -25,7 +27,7 @@ namespace Tests
             port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             Start();
-            CalverelRequest.BaseUri = CalverelRequest.CloudUri = "http://127.0.0.1:" + port;
+            CalverelRequest.BaseUri = CalverelRequest.CloudUri = Url;
         }
 
         public void Start()

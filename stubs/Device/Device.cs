@@ -1,7 +1,7 @@
 // Stand-in for an Android phone and its user: starts the app on the Android stand-in and takes
 // the user's commands from the console, printing the screen after each one.
 using System;
-using System.IO;
+using System.Collections.Generic;
 using System.Linq;
 using Android.Runtime;
 
@@ -17,6 +17,7 @@ namespace Device
   click BUTTON        click a button by its id
   press TEXT          press the open dialog's button with that text
   view URI            send a VIEW intent (file:///PATH, content://downloads/PATH, a URL)
+  am start ACTIVITY [NAME=VALUE]...   start an app activity with extras
   notification        touch the notification
   back                press Back
   start               tap the app's launcher icon
@@ -65,6 +66,10 @@ namespace Device
                     case "click": DeviceHost.Click(rest); break;
                     case "press": DeviceHost.Press(rest); break;
                     case "view": DeviceHost.View(rest); break;
+                    case "am":
+                        var parts = rest.Split(' ');
+                        DeviceHost.AmStart(parts[1], parts.Skip(2).Select(p => p.Split(new[] { '=' }, 2)).Select(p => new KeyValuePair<string, string>(p[0], p[1])));
+                        break;
                     case "notification": DeviceHost.TouchNotification(); break;
                     case "back": DeviceHost.Back(); break;
                     case "start": DeviceHost.Launch(); break;

@@ -530,6 +530,30 @@ namespace Android.Runtime
             StartActivity(intent);
         }
 
+        /// <summary>Starts an app activity by its class name, with int, bool or text extras, as "am start" does.</summary>
+        public static void AmStart(string activity, IEnumerable<KeyValuePair<string, string>> extras)
+        {
+            var intent = new Intent(Application, app.GetTypes().Single(t => t.Name == activity));
+            foreach (var extra in extras)
+            {
+                int number;
+                bool flag;
+                if (int.TryParse(extra.Value, out number))
+                {
+                    intent.PutExtra(extra.Key, number);
+                }
+                else if (bool.TryParse(extra.Value, out flag))
+                {
+                    intent.PutExtra(extra.Key, flag);
+                }
+                else
+                {
+                    intent.PutExtra(extra.Key, extra.Value);
+                }
+            }
+            StartActivity(intent);
+        }
+
         public static void TouchNotification() => Post(() =>
         {
             if (notification?.ContentIntent == null)
