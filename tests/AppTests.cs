@@ -88,5 +88,133 @@ namespace Tests
                 Assert.Contains("accountEmailField TextView \"otp@example.com\"", phone.Do("click verifyButton"));
             }
         }
+
+        [Fact]
+        public void SingleSignOnWithAndWithoutToken()
+        {
+            using (var phone = new Phone(server.Url))
+            {
+                Assert.Contains("[Viewer] opened " + server.Url + "/sso/login?username=sso%40example.com", phone.SignIn("sso@example.com", "x"));
+                var denied = phone.Do("view com.calverel.calverel://sso/login");
+                Assert.Contains("dialog: Access Denied", denied);
+                Assert.Contains("Single sign-on authentication failed. Please try again.", denied);
+                Assert.Contains("activity: SignInActivity", phone.Do("press Dismiss"));
+
+                phone.SignIn("sso@example.com", "x");
+                var pin = phone.Do("view com.calverel.calverel://sso/login?sso_token=sso-token-1");
+                Assert.Contains("activity: PinCodeActivity", pin);
+                Assert.Contains("Create a 4-digit PIN for this device.", pin);
+            }
+        }
+
+        [Fact]
+        public void PinIsSetConfirmedEnteredAndChanged()
+        {
+            Edit(server, accounts => accounts["accounts"][0]["pin_required"] = "true");
+            string data;
+            try
+            {
+                using (var phone = new Phone(server.Url))
+                {
+                    Assert.Contains("Create a 4-digit PIN for this device.", phone.SignIn("ann@example.com"));
+                    Assert.Contains("Confirm your new 4-digit PIN.", phone.Do("type pinCodeField 1234"));
+                    Assert.Contains("dialog: PINs Do Not Match", phone.Do("type pinCodeField 1243"));
+                    Assert.Contains("Create a 4-digit PIN for this device.", phone.Do("press Dismiss"));
+                    phone.Do("type pinCodeField 1234");
+                    Assert.Contains("activity: AccountActivity", phone.Do("type pinCodeField 1234"));
+                    data = phone.Data;
+                }
+                using (var phone = new Phone(server.Url, data))
+                {
+                    Assert.Contains("Please enter your PIN to unlock Calverel.", phone.Screen);
+                    Assert.Contains("dialog: Incorrect PIN", phone.Do("type pinCodeField 9999"));
+                    phone.Do("press Dismiss");
+                    Assert.Contains("activity: AccountActivity", phone.Do("type pinCodeField 1234"));
+
+                    Assert.Contains("To change your PIN, you must first enter your old 4-digit PIN.", phone.Do("am start PinCodeActivity type=2 is_start=true"));
+                    Assert.Contains("dialog: Incorrect PIN", phone.Do("type pinCodeField 9999"));
+                    phone.Do("press Dismiss");
+                    Assert.Contains("Create a 4-digit PIN for this device.", phone.Do("type pinCodeField 1234"));
+                    phone.Do("type pinCodeField 5678");
+                    Assert.Contains("activity: AccountActivity", phone.Do("type pinCodeField 5678"));
+                }
+                using (var phone = new Phone(server.Url, data))
+                {
+                    Assert.Contains("dialog: Incorrect PIN", phone.Do("type pinCodeField 1234"));
+                    phone.Do("press Dismiss");
+                    Assert.Contains("activity: AccountActivity", phone.Do("type pinCodeField 5678"));
+                }
+            }
+            finally
+            {
+                Edit(server, accounts => ((JObject)accounts["accounts"][0]).Remove("pin_required"));
+            }
+        }
+
+        [Fact]
+        public void RestartAsksForThePassword()
+        {
+            string data;
+            using (var phone = new Phone(server.Url))
+            {
+                phone.SignIn("ann@example.com");
+                data = phone.Data;
+            }
+            using (var phone = new Phone(server.Url, data))
+            {
+                Assert.Contains("dialog: Password Required", phone.Screen);
+                phone.Do("type dialog wrong");
+                Assert.Contains("dialog: Authentication Failed", phone.Do("press Submit"));
+                phone.Do("type dialog Secret123");
+                var account = phone.Do("press Submit");
+                Assert.Contains("accountEmailField TextView \"ann@example.com\"", account);
+                Assert.Contains("notification: Calverel: Touch to lock your account.", account);
+            }
+            using (var phone = new Phone(server.Url, data))
+            {
+                var signIn = phone.Do("press Sign Out");
+                Assert.Contains("signInEmailField EditText \"ann@example.com\"", signIn);
+            }
+            using (var phone = new Phone(server.Url, data))
+            {
+                Assert.Contains("activity: SignInActivity", phone.Screen);
+                Assert.DoesNotContain("dialog:", phone.Screen);
+            }
+        }
+
+        [Fact]
+        public void WelcomeOffersDropboxWhenInstalled()
+        {
+            using (var phone = new Phone(server.Url, null, "--install com.dropbox.android"))
+            {
+                var welcome = phone.SignIn("ann@example.com");
+                Assert.Contains("Would you like to open Dropbox now?", welcome);
+                Assert.Contains("[Dismiss] [Open Dropbox]", welcome);
+                Assert.Contains("[com.dropbox.android] opened com.dropbox.android", phone.Do("press Open Dropbox"));
+                Assert.DoesNotContain("dialog: Welcome", phone.Do("back"));
+            }
+        }
+
+        [Fact]
+        public void PasswordChangedOnTheServerShowsTheLoginScreen()
+        {
+            using (var phone = new Phone(server.Url))
+            {
+                phone.SignIn("ann@example.com");
+                phone.Do("press Dismiss");
+                Edit(server, data => data["accounts"][0]["pwd_changed_time"] = "1700000000");
+                try
+                {
+                    var signIn = phone.Do("back");
+                    Assert.Contains("activity: SignInActivity", signIn);
+                    Assert.Contains("signInPasswordField EditText \"\"", signIn);
+                    Assert.DoesNotContain("notification:", signIn);
+                }
+                finally
+                {
+                    Edit(server, data => ((JObject)data["accounts"][0]).Remove("pwd_changed_time"));
+                }
+            }
+        }
     }
 }
