@@ -1,4 +1,6 @@
 using System.IO;
+using System.Linq;
+using System.Xml.Linq;
 using Calverel.Common;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -14,6 +16,21 @@ namespace Tests
         public AppTests(CommonSetup setup, ServerProcess server)
         {
             this.server = server;
+        }
+
+        /// <summary>A .calverel file that a user of the given account encrypted through Common.</summary>
+        private static string Encrypt(ServerProcess on, string user, string name = "report.txt")
+        {
+            CalverelRequest.BaseUri = CalverelRequest.CloudUri = on.Url;
+            UsersCache.RemoveUser();
+            APIHelper.Login(new CalverelUser { UserName = user, Password = "Secret123" });
+            APIHelper.GetUserData(user);
+            var clean = Path.Combine(Repo.NewFolder(), name);
+            File.WriteAllText(clean, "figures for " + user);
+            string keyJson, fingerprint;
+            Assert.True(CalverelCryptor.EncryptCleanPathToSecurePath(clean, clean + ".calverel", out keyJson, out fingerprint));
+            File.Delete(clean);
+            return clean + ".calverel";
         }
 
         /// <summary>Changes the server's data file, as its operator would.</summary>
@@ -213,6 +230,165 @@ namespace Tests
                 finally
                 {
                     Edit(server, data => ((JObject)data["accounts"][0]).Remove("pwd_changed_time"));
+                }
+            }
+        }
+
+        [Fact]
+        public void OpensFilesFromFileAndContentIntents()
+        {
+            var file = Encrypt(server, "ann@example.com");
+            using (var phone = new Phone(server.Url))
+            {
+                phone.SignIn("ann@example.com");
+                phone.Do("press Dismiss");
+                var opened = phone.Do("view file://" + file);
+                Assert.Contains("[Viewer] opened file://" + Path.Combine(phone.Data, "files", "calverel", "l", "report.txt"), opened);
+                Assert.Contains("[Viewer] figures for ann@example.com", opened);
+                Assert.Contains("app: Viewer", opened);
+                opened = phone.Do("view content://downloads" + file);
+                Assert.Contains("[Viewer] figures for ann@example.com", opened);
+            }
+        }
+
+        [Fact]
+        public void FileWaitsForSignIn()
+        {
+            var file = Encrypt(server, "ann@example.com");
+            using (var phone = new Phone(server.Url))
+            {
+                var required = phone.Do("view file://" + file);
+                Assert.Contains("dialog: Sign In Required", required);
+                Assert.Contains("Please sign into Calverel in order to open the requested file.", required);
+                phone.Do("press OK");
+                Assert.Contains("[Viewer] figures for ann@example.com", phone.SignIn("ann@example.com"));
+            }
+        }
+
+        [Fact]
+        public void FileErrorsShowTheirMessages()
+        {
+            using (var own = new ServerProcess())
+            {
+                var file = Encrypt(own, "ann@example.com");
+                var otherTeams = Encrypt(own, "bob@example.com");
+                var otherServers = Encrypt(server, "ann@example.com");
+                var plain = Path.Combine(Repo.NewFolder(), "notes.txt");
+                File.WriteAllText(plain, "plain text");
+                using (var phone = new Phone(own.Url))
+                {
+                    phone.SignIn("ann@example.com");
+                    phone.Do("press Dismiss");
+                    Assert.Contains("You do not have permission to open this file.", phone.Do("view file://" + otherTeams));
+                    phone.Do("press Dismiss");
+                    Assert.Contains("The server had a problem. Please try again later.", phone.Do("view file://" + otherServers));
+                    phone.Do("press Dismiss");
+                    own.Dispose();
+                    Assert.Contains("Calverel could not reach the server for authentication at the moment.", phone.Do("view file://" + file));
+                    phone.Do("press Dismiss");
+                    Assert.Contains("Calverel has stopped: Calverel doesn't handle files of type .txt", phone.Do("view content://downloads" + plain));
+                    Assert.True(phone.Ended);
+                }
+            }
+        }
+
+        [Fact]
+        public void OfflineAccessLastsTheCacheLifetime()
+        {
+            using (var own = new ServerProcess())
+            {
+                Edit(own, data => data["teams"]["team-1"]["cache_lifetime"] = "36");
+                var file = Encrypt(own, "ann@example.com");
+                using (var phone = new Phone(own.Url))
+                {
+                    phone.SignIn("ann@example.com");
+                    phone.Do("press Dismiss");
+                    Assert.Contains("[Viewer] figures for ann@example.com", phone.Do("view file://" + file));
+                    own.Dispose();
+                    Assert.Contains("[Viewer] figures for ann@example.com", phone.Do("view file://" + file));
+                    phone.Do("wait 37");
+                    var blocked = phone.Do("view file://" + file);
+                    Assert.Contains("dialog: Offline Access Unavailable", blocked);
+                    Assert.Contains("Offline access is limited to 0.01 hours.", blocked);
+                }
+            }
+        }
+
+        [Fact]
+        public void AutoLogoffAsksForThePasswordBeforeOpening()
+        {
+            using (var own = new ServerProcess())
+            {
+                Edit(own, data => data["teams"]["team-1"]["auto_logoff_timeout"] = "1");
+                var file = Encrypt(own, "ann@example.com");
+                using (var phone = new Phone(own.Url))
+                {
+                    phone.SignIn("ann@example.com");
+                    phone.Do("press Dismiss");
+                    phone.Do("wait 61");
+                    var prompt = phone.Do("view file://" + file);
+                    Assert.Contains("dialog: Password Required", prompt);
+                    Assert.Contains("Calverel has been inactive for over 0.02 minute(s). Please type in your password to unlock.", prompt);
+                    phone.Do("type dialog wrong");
+                    Assert.Contains("[Cancel] [Try Again]", phone.Do("press Submit"));
+                    phone.Do("press Try Again");
+                    phone.Do("type dialog Secret123");
+                    Assert.Contains("[Viewer] figures for ann@example.com", phone.Do("press Submit"));
+                }
+            }
+        }
+
+        [Fact]
+        public void NotificationLocksTheApp()
+        {
+            string data;
+            using (var phone = new Phone(server.Url))
+            {
+                Assert.Contains("notification: Calverel: Touch to lock your account.", phone.SignIn("ann@example.com"));
+                Assert.Contains("killed", phone.Do("notification"));
+                Assert.True(phone.Ended);
+                data = phone.Data;
+            }
+            using (var phone = new Phone(server.Url, data))
+            {
+                Assert.Contains("dialog: Password Required", phone.Screen);
+            }
+        }
+
+        [Fact]
+        public void FileAssociationWarningAndFix()
+        {
+            using (var phone = new Phone(server.Url, null, "--default-calverel com.other.viewer"))
+            {
+                var warning = phone.SignIn("ann@example.com");
+                Assert.Contains("dialog: Settings Error", warning);
+                Assert.Contains("com.other.viewer is interfering with Calverel.", warning);
+                Assert.Contains("[Settings] opened package:com.other.viewer", phone.Do("press Open Settings"));
+                phone.Do("default none");
+                Assert.Contains("dialog: Settings Fixed", phone.Do("back"));
+            }
+        }
+
+        [Fact]
+        public void BlockedDeviceIsSignedOut()
+        {
+            var file = Encrypt(server, "ann@example.com");
+            using (var phone = new Phone(server.Url))
+            {
+                phone.SignIn("ann@example.com");
+                phone.Do("press Dismiss");
+                var udid = XElement.Load(Path.Combine(phone.Data, "shared_prefs", "com.calverel.calverel_preferences.xml")).Elements().First(e => (string)e.Attribute("name") == "udid").Value;
+                Edit(server, data => data["blocked_devices"] = new JArray(udid));
+                try
+                {
+                    var blocked = phone.Do("view file://" + file);
+                    Assert.Contains("activity: SignInActivity", blocked);
+                    Assert.Contains("dialog: Device Blocked", blocked);
+                    Assert.DoesNotContain("notification:", blocked);
+                }
+                finally
+                {
+                    Edit(server, data => data["blocked_devices"] = new JArray());
                 }
             }
         }

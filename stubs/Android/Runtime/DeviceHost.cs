@@ -504,11 +504,11 @@ namespace Android.Runtime
             }
         });
 
-        /// <summary>Presses the open dialog's button with this text; the dialog closes first, as on Android.</summary>
+        /// <summary>Presses the button with this text on the topmost open dialog that has one; the dialog closes first, as on Android.</summary>
         public static void Press(string text) => Post(() =>
         {
-            var dialog = VisibleDialogs.LastOrDefault();
-            var button = dialog?.Buttons.FirstOrDefault(b => string.Equals(b.Text, text, StringComparison.OrdinalIgnoreCase));
+            var dialog = VisibleDialogs.LastOrDefault(d => d.Buttons.Any(b => string.Equals(b.Text, text, StringComparison.OrdinalIgnoreCase)));
+            var button = dialog?.Buttons.First(b => string.Equals(b.Text, text, StringComparison.OrdinalIgnoreCase));
             if (button == null)
             {
                 Event("no dialog button " + text);
@@ -564,21 +564,21 @@ namespace Android.Runtime
             StartNow(notification.ContentIntent.Intent);
         });
 
-        /// <summary>Back: closes a cancelable dialog, leaves another app, or finishes the top activity.</summary>
+        /// <summary>Back: leaves another app, closes a cancelable dialog, or finishes the top activity.</summary>
         public static void Back() => Post(() =>
         {
             var dialog = VisibleDialogs.LastOrDefault();
-            if (dialog != null)
+            if (foreground != null)
+            {
+                foreground = null;
+                ResumeTop();
+            }
+            else if (dialog != null)
             {
                 if (dialog.Cancelable)
                 {
                     Dialogs.Remove(dialog);
                 }
-            }
-            else if (foreground != null)
-            {
-                foreground = null;
-                ResumeTop();
             }
             else if (Top != null)
             {
