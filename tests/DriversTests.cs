@@ -22,13 +22,20 @@ namespace Tests
             program.Start();
             while (!program.Join(100))
             {
-                foreach (Form form in Application.OpenForms)
+                try
                 {
-                    if (form.Visible && !dialogs.Contains(form.GetHashCode() + form.Text))
+                    foreach (Form form in Application.OpenForms)
                     {
-                        dialogs.Add(form.GetHashCode() + form.Text);
-                        form.BeginInvoke(new Action(form.Close));
+                        if (form.Visible && !dialogs.Contains(form.GetHashCode() + form.Text))
+                        {
+                            dialogs.Add(form.GetHashCode() + form.Text);
+                            form.BeginInvoke(new Action(form.Close));
+                        }
                     }
+                }
+                catch (InvalidOperationException)
+                {
+                    // The program opened or closed a form meanwhile; look again on the next turn.
                 }
             }
             return exitCode;
