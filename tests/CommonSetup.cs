@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using Calverel.Common;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Tests
@@ -23,10 +20,7 @@ namespace Tests
             var log = Path.Combine(Folder, "common.log");
             Action<object, Exception> write = (message, e) => File.AppendAllText(log, message + " " + e + "\n");
             InitLibrary.Logger(new[] { write }, write, write, write);
-            InitLibrary.Json(
-                json => JObject.Parse(json).Properties().ToDictionary(p => p.Name, p => p.Value.Type == JTokenType.Null ? null : p.Value.ToString()),
-                json => (Dictionary<string, object>)ToPlain(JObject.Parse(json)),
-                (json, type) => JsonConvert.DeserializeObject(json, type));
+            InitLibrary.Json(Calverel.Json.Parse, Calverel.Json.ParseObject, Calverel.Json.Deserialize);
             InitLibrary.CacheManager((value, entropy) => "enc:" + value, (value, entropy) => value.Substring(4), 1, Path.Combine(Folder, "calverel_cache.s3db"));
             InitLibrary.Environment("Linux", "test-box", Folder, "1.0", null, null, null, null);
             InitLibrary.Udid("udid-1");
@@ -34,21 +28,6 @@ namespace Tests
             InitLibrary.CalverelDataProtection(key => { });
             AccessManager.Init();
             InitLibrary.AccessManager(CalverelOfflineAccess.GetCurrentState, CalverelOfflineAccess.UserHasUnlockedCache, CalverelOfflineAccess.UserHasOpenedAFile);
-        }
-
-        private static object ToPlain(JToken token)
-        {
-            switch (token.Type)
-            {
-                case JTokenType.Object:
-                    return ((JObject)token).Properties().ToDictionary(p => p.Name, p => ToPlain(p.Value));
-                case JTokenType.Array:
-                    return token.Select(ToPlain).ToList();
-                case JTokenType.Null:
-                    return null;
-                default:
-                    return token.ToString();
-            }
         }
 
         /// <summary>Fills UsersCache with a signed-in user.</summary>
