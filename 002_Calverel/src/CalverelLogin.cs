@@ -136,16 +136,11 @@ namespace Calverel
 			return CalverelCrypto.GetHashedString (password) == CalverelDataProtectionAPI.GetHashedPassword ();
 		}
 
-		public static void SignOut(Activity currentActivity)
-		{
-			SignOut (currentActivity, null);
-		}
-
 		/// <summary>
 		/// Clears Common's caches and the stored credentials and returns to the sign-in screen,
 		/// which gets the reason; a blocked device is told why.
 		/// </summary>
-		public static void SignOut(Activity currentActivity, string reason)
+		public static void SignOut(Activity currentActivity, string reason = null)
 		{
 			Common.EnvironmentHelper.SignOut ();
 			CalverelDataProtectionAPI.RemoveUserCredentials ();

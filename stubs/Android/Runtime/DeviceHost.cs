@@ -37,6 +37,7 @@ namespace Android.Runtime
         private static string foreground;
         private static Notification notification;
         private static int startId;
+        private static Thread uiThread;
 
         /// <summary>The phone's storage for the app: its files, shared preferences and log.</summary>
         public static string DataDir { get; private set; }
@@ -71,7 +72,8 @@ namespace Android.Runtime
             var manifest = XElement.Load(Path.Combine(appFolder, "AndroidManifest.xml"));
             PackageName = (string)manifest.Attribute("package");
             PackageInfo = new Android.Content.PM.PackageInfo { VersionName = (string)manifest.Attribute(AndroidNs + "versionName"), VersionCode = (int)manifest.Attribute(AndroidNs + "versionCode") };
-            new Thread(Scheduler.Loop) { IsBackground = true, Name = "main" }.Start();
+            uiThread = new Thread(Scheduler.Loop) { IsBackground = true, Name = "main" };
+            uiThread.Start();
             Post(() =>
             {
                 var applicationType = app.GetTypes().Single(t => t.GetCustomAttribute<ApplicationAttribute>() != null);
@@ -80,8 +82,7 @@ namespace Android.Runtime
                 Application = application;
                 application.OnCreate();
                 afterCreate?.Invoke();
-                var launcher = app.GetTypes().Single(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
-                StartNow(new Intent(Application, launcher).SetAction(Intent.ActionMain));
+                StartLauncher();
             });
         }
 
@@ -101,7 +102,7 @@ namespace Android.Runtime
 
         internal static void RunOnUiThread(Action action)
         {
-            if (Thread.CurrentThread.Name == "main")
+            if (Thread.CurrentThread == uiThread)
             {
                 action();
             }
@@ -157,11 +158,10 @@ namespace Android.Runtime
 
         private static void StartNow(Intent intent)
         {
-            var type = intent.Component ?? AppActivityFor(intent);
             var target = Resolve(intent);
-            if (type != null && (intent.Component != null || target?.Item1 == PackageName))
+            if (target?.Item1 == PackageName)
             {
-                Launch(type, intent);
+                Launch(intent.Component ?? AppActivityFor(intent), intent);
                 return;
             }
             if (target == null)
@@ -507,8 +507,9 @@ namespace Android.Runtime
         /// <summary>Presses the button with this text on the topmost open dialog that has one; the dialog closes first, as on Android.</summary>
         public static void Press(string text) => Post(() =>
         {
-            var dialog = VisibleDialogs.LastOrDefault(d => d.Buttons.Any(b => string.Equals(b.Text, text, StringComparison.OrdinalIgnoreCase)));
-            var button = dialog?.Buttons.First(b => string.Equals(b.Text, text, StringComparison.OrdinalIgnoreCase));
+            Func<DialogButton, bool> named = b => string.Equals(b.Text, text, StringComparison.OrdinalIgnoreCase);
+            var dialog = VisibleDialogs.LastOrDefault(d => d.Buttons.Any(named));
+            var button = dialog?.Buttons.First(named);
             if (button == null)
             {
                 Event("no dialog button " + text);
@@ -596,9 +597,14 @@ namespace Android.Runtime
                 ResumeTop();
                 return;
             }
+            StartLauncher();
+        });
+
+        private static void StartLauncher()
+        {
             var launcher = app.GetTypes().Single(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
             StartNow(new Intent(Application, launcher).SetAction(Intent.ActionMain));
-        });
+        }
 
         /// <summary>What the screen shows now.</summary>
         public static string Screen()
