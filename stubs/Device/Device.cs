@@ -77,11 +77,12 @@ namespace Device
                     case "default": DeviceHost.DefaultCalverelApp = rest == "none" ? null : rest; break;
                     case "wait": System.Threading.Thread.Sleep(TimeSpan.FromSeconds(double.Parse(rest))); break;
                     case "screen": break;
-                    case "quit": return 0;
+                    case "quit": Environment.Exit(0); break;
                     default: Console.WriteLine(Help); break;
                 }
                 PrintScreen();
             }
+            Environment.Exit(0);
             return 0;
         }
 
