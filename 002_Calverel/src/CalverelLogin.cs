@@ -46,7 +46,7 @@ namespace Calverel
 					CalverelDataProtectionAPI.SecurelyStoreEncryptionKey (user.Password);
 					CalverelMessageBox.DismissLoadingDialog (currentActivity);
 
-					if (string.Equals (UsersCache.GetValue (UsersCache.PinRequired), "true", StringComparison.OrdinalIgnoreCase))
+					if (UsersCache.IsPinRequired ())
 					{
 						var pinIntent = new Intent (currentActivity, typeof(PinCodeActivity));
 						pinIntent.PutExtra (SKConstants.SKPinCodeIntentArgumentIsStartKey, true);
