@@ -27,7 +27,10 @@ namespace Device
   screen              print the screen again
   quit                switch the device off";
 
-        public static int Main(string[] args)
+        /// <summary>Switching the device off, by quit or the end of input, ends every thread the app started.</summary>
+        public static void Main(string[] args) => Environment.Exit(Run(args));
+
+        private static int Run(string[] args)
         {
             string appPath = null, dataDir = null, server = null;
             for (var i = 0; i + 1 < args.Length; i += 2)
@@ -77,12 +80,11 @@ namespace Device
                     case "default": DeviceHost.DefaultCalverelApp = rest == "none" ? null : rest; break;
                     case "wait": System.Threading.Thread.Sleep(TimeSpan.FromSeconds(double.Parse(rest))); break;
                     case "screen": break;
-                    case "quit": Environment.Exit(0); break;
+                    case "quit": return 0;
                     default: Console.WriteLine(Help); break;
                 }
                 PrintScreen();
             }
-            Environment.Exit(0);
             return 0;
         }
 
