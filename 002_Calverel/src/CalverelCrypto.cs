@@ -16,7 +16,7 @@ namespace Calverel
 		public static string EncryptionKey {get;set;}
 		public static string EncryptString(string plainText, string entropy = null)
 		{
-			entropy = EncryptionKey;
+			entropy = entropy ?? EncryptionKey;
 			if (entropy == null) 
 			{
 				entropy = string.Empty;
@@ -26,7 +26,7 @@ namespace Calverel
 
 		public static string DecryptString(string cipherText, string entropy = null)
 		{
-			entropy = EncryptionKey;
+			entropy = entropy ?? EncryptionKey;
 			if (entropy == null)
 			{
 				entropy = string.Empty;

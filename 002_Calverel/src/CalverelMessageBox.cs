@@ -86,6 +86,10 @@ namespace Calverel
             {
                 alertBuilder.SetNeutralButton("Cancel", delegate { });
             }
+            else if (yesButton == null && cancelButton == null)
+            {
+                alertBuilder.SetPositiveButton("OK", delegate { });
+            }
             if (yesButton != null)
             {
                 alertBuilder.SetPositiveButton(yesButton, delegate { });

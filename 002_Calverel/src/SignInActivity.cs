@@ -39,7 +39,7 @@ namespace Calverel
 		{
 			base.OnResume();
 
-			bool didUnlockSuccessfully = Intent.GetBooleanExtra("pin_code_confirmed", false);
+			bool didUnlockSuccessfully = Intent.GetBooleanExtra("pin_code_confirmed", false) && CalverelDataProtectionAPI.GetEncryptionKey() != null;
 			if (didUnlockSuccessfully)
 			{
 				LoadCache();
@@ -56,13 +56,24 @@ namespace Calverel
 			{
 				if (KeyService.GetBinder() == null)
 				{
-					App.Current.KeyServiceConnected += (sender, e) => InitSignIn(this);
+					App.Current.KeyServiceConnected += OnKeyServiceConnected;
 				}
 				else
 				{
 					InitSignIn(this);
 				}
 			}
+		}
+
+		protected override void OnPause()
+		{
+			base.OnPause();
+			App.Current.KeyServiceConnected -= OnKeyServiceConnected;
+		}
+
+		void OnKeyServiceConnected(object sender, ServiceConnectedEventArgs e)
+		{
+			InitSignIn(this);
 		}
 
 		static void InitLibrary()
@@ -354,16 +365,15 @@ namespace Calverel
 
 			returnCursor.MoveToFirst();
 			string fileName = returnCursor.GetString(nameIndex);
+			returnCursor.Close();
 
 			string filePath = Path.Combine(EnvironmentHelper.GetCalverelFileCacheFolder(), Path.GetFileName(fileName));
 
-			Stream inputStream = currentActivity.ContentResolver.OpenInputStream(docUri);
-			Stream outputStream = File.Open(filePath, FileMode.Create);
-
-			inputStream.CopyTo(outputStream);
-
-			inputStream.Close();
-			outputStream.Close();
+			using (Stream inputStream = currentActivity.ContentResolver.OpenInputStream(docUri))
+			using (Stream outputStream = File.Open(filePath, FileMode.Create))
+			{
+				inputStream.CopyTo(outputStream);
+			}
 
 			return filePath;
 		}

@@ -140,7 +140,16 @@ namespace Calverel
                 var task1 = new Task(() =>
                 {
                     CalverelFiles file = new CalverelFiles();
-                    int result = file.OpenCalverelFile(filename, CalverelFiles.CalverelAction.UNLOCK);
+                    int result;
+                    try
+                    {
+                        result = file.OpenCalverelFile(filename, CalverelFiles.CalverelAction.UNLOCK);
+                    }
+                    catch (Exception ex)
+                    {
+                        CalverelLogger.Error("handleCalverelFile", ex);
+                        result = (int)CalverelMessage.CommonMessages.GENERAL_SERVER_ERROR;
+                    }
                     HandleResult(result, file, filename);
                 });
                 task1.Start();

@@ -402,6 +402,8 @@ namespace Android.Database
         bool MoveToFirst();
 
         string GetString(int columnIndex);
+
+        void Close();
     }
 
     /// <summary>One row of named columns.</summary>
@@ -419,6 +421,8 @@ namespace Android.Database
         public bool MoveToFirst() => true;
 
         public string GetString(int columnIndex) => row[columnIndex].Value;
+
+        public void Close() => row.Clear();
     }
 }
 
