@@ -665,26 +665,25 @@ namespace Calverel.Common
         }
 
         /// <summary>
-        /// Enqueues first, then makes sure a worker exists or wakes it. The wake-up is sent only
-        /// when the worker is seen in WaitSleepJoin; a worker that is still busy picks up the new
-        /// item on its next loop. Exceptions are logged, not thrown.
+        /// Enqueues first, then makes sure a worker exists or wakes it. A worker that is still busy
+        /// finds the wake-up set when it next waits. Exceptions are logged, not thrown.
         /// </summary>
         public void QueueInput(AuditCall call)
         {
             try
             {
                 _workQueue.Enqueue(call);
-                if (_workerThread == null)
+                lock (SyncRoot)
                 {
-                    _workerThread = new Thread(Work);
-                    _workerThread.Start();
-                    return;
+                    if (_workerThread == null)
+                    {
+                        _workerThread = new Thread(Work) { IsBackground = true };
+                        _workerThread.Start();
+                        return;
+                    }
                 }
 
-                if (_workerThread.ThreadState == ThreadState.WaitSleepJoin)
-                {
-                    _waitHandle.Set();
-                }
+                _waitHandle.Set();
             }
             catch(Exception e)
             {

@@ -20,7 +20,9 @@ namespace Calverel.Common
             _timeoutMs = timeoutMs;
             Headers[HttpRequestHeader.ContentType] = CalverelRequest.ContentType;
             CalverelRequest.AddClientHeadersToRequestHeaders(Headers);
-            ProxyHelper.SetProxy(Proxy, uri);
+            var proxy = Proxy;
+            ProxyHelper.SetProxy(ref proxy, uri);
+            Proxy = proxy;
         }
 
         protected override WebRequest GetWebRequest(Uri address)
@@ -38,7 +40,9 @@ namespace Calverel.Common
             var request = WebRequest.Create(uri);
             request.Timeout = CalverelRequest.TimeoutSeconds * 1000;
             CalverelRequest.AddClientHeadersToRequestHeaders(request.Headers);
-            ProxyHelper.SetProxy(request.Proxy, uri);
+            var proxy = request.Proxy;
+            ProxyHelper.SetProxy(ref proxy, uri);
+            request.Proxy = proxy;
             return request;
         }
     }

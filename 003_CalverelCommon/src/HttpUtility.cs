@@ -50,13 +50,13 @@ namespace Calverel.Common
 		public static string BuildQueryString (NameValueCollection col)
 		{
 			var qs = "?";
-			qs += string.Join("&", col.AllKeys.Select (key => Uri.EscapeDataString(key) + "=" + Uri.EscapeDataString(col[key])));
+			qs += string.Join("&", col.AllKeys.SelectMany (key => col.GetValues(key).Select (value => Uri.EscapeDataString(key) + "=" + Uri.EscapeDataString(value))));
 			return qs;
 		}
 
 		public static string BuildPostString (NameValueCollection col)
 		{
-			var qs = string.Join("&", col.AllKeys.Select (key => Uri.EscapeDataString(key) + "=" + Uri.EscapeDataString(col[key])));
+			var qs = string.Join("&", col.AllKeys.SelectMany (key => col.GetValues(key).Select (value => Uri.EscapeDataString(key) + "=" + Uri.EscapeDataString(value))));
 			return qs;
 		}
 	}

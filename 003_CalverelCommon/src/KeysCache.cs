@@ -49,7 +49,8 @@ namespace Calverel.Common
 
         public static void ReadKeysFromCache()
         {
-            ReadKeysFromCache(Instance._cache);
+            lock (Instance._cache)
+                ReadKeysFromCache(Instance._cache);
         }
 
         /// <summary>

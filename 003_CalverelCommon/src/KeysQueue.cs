@@ -47,15 +47,17 @@ namespace Calverel.Common
             {
                 _workQueue.Enqueue(keyEntry);
                 KeysCache.Add(keyEntry, addToCache: false);
-                if (_workerThread == null)
+                lock (SyncRoot)
                 {
-                    _workerThread = new Thread(Work);
-                    _workerThread.Start();
+                    if (_workerThread == null)
+                    {
+                        _workerThread = new Thread(Work) { IsBackground = true };
+                        _workerThread.Start();
+                        return;
+                    }
                 }
-                else if (_workerThread.ThreadState == System.Threading.ThreadState.WaitSleepJoin)
-                {
-                    _waitHandle.Set();
-                }
+
+                _waitHandle.Set();
             }
             catch (Exception e)
             {

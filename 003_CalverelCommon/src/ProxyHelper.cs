@@ -101,7 +101,7 @@ namespace Calverel.Common
 
         #region Public Methods
 
-        public static void SetProxy(IWebProxy proxy, string url)
+        public static void SetProxy(ref IWebProxy proxy, string url)
         {
             var proxyTo = GetProxyForUrl(url);
 
@@ -152,7 +152,11 @@ namespace Calverel.Common
                     return pacProxy ?? GetDefaultProxy();
                 }
                 // Without PAC parsing, the address the default proxy picks for this URL is wrapped
-                // in a new WebProxy with no credentials set.
+                // in a new WebProxy with no credentials set; a URL it bypasses gets none.
+                if (WebRequest.DefaultWebProxy.IsBypassed(new Uri(url)))
+                {
+                    return null;
+                }
                 var proxyUri = WebRequest.DefaultWebProxy.GetProxy(new Uri(url));
                 var proxy = new WebProxy(proxyUri);
                 return proxy;
