@@ -377,6 +377,8 @@ namespace Tests
             {
                 phone.SignIn("ann@example.com");
                 phone.Do("press Dismiss");
+                var copy = Path.Combine(phone.Data, "files", "calverel", "l", "report.txt");
+                Assert.Contains("[Viewer] opened file://" + copy, phone.Do("view file://" + file));
                 var udid = XElement.Load(Path.Combine(phone.Data, "shared_prefs", "com.calverel.calverel_preferences.xml")).Elements().First(e => (string)e.Attribute("name") == "udid").Value;
                 Edit(server, data => data["blocked_devices"] = new JArray(udid));
                 try
@@ -385,6 +387,7 @@ namespace Tests
                     Assert.Contains("activity: SignInActivity", blocked);
                     Assert.Contains("dialog: Device Blocked", blocked);
                     Assert.DoesNotContain("notification:", blocked);
+                    Assert.False(File.Exists(copy));
                 }
                 finally
                 {

@@ -112,6 +112,17 @@ namespace Tests
                 Assert.Equal("1", Column("PRAGMA user_version"));
                 Assert.Equal("3", Column("select count(*) from pragma_table_info('keys')"));
 
+                using (var connection = new SqliteConnection("Data Source=" + CacheManager.CacheFileName))
+                using (var command = new SqliteCommand("drop table user; create table user (id INTEGER PRIMARY KEY, user_name TEXT NOT NULL, current_user TEXT);"
+                    + " insert into user (user_name, current_user) values ('enc:ann@example.com', 'true');", connection))
+                {
+                    connection.Open();
+                    command.ExecuteNonQuery();
+                }
+                Activator.CreateInstance(typeof(CacheManager), true);
+                Assert.Equal("0", Column("select \"notnull\" from pragma_table_info('user') where name = 'user_name'"));
+                Assert.Equal("enc:ann@example.com", Column("select user_name from user where current_user = 'true'"));
+
                 File.WriteAllText(CacheManager.CacheFileName, "not a database");
                 Activator.CreateInstance(typeof(CacheManager), true);
                 Assert.Equal("ok", Column("PRAGMA integrity_check"));

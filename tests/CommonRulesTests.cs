@@ -135,6 +135,9 @@ namespace Tests
             calls = 0;
             Retry.Do(() => calls++, null, () => calls < 2, 5, 1);
             Assert.Equal(2, calls);
+            calls = 0;
+            Retry.Do(() => { calls++; }, null, null, 5, 1);
+            Assert.Equal(1, calls);
         }
 
         [Fact]
@@ -173,6 +176,18 @@ namespace Tests
             Assert.True(FilesCache.Instance.Delete(secure));
             Assert.False(File.Exists(cached));
             Assert.False(FilesCache.Instance.Contains(secure));
+
+            // A folder renamed, then a file in it renamed by case only, keeps its copy and count.
+            Directory.CreateDirectory(FilesCache.CalcCachePathForFile("/secure/dir"));
+            File.WriteAllText(Path.Combine(FilesCache.CalcCachePathForFile("/secure/dir"), "part"), "");
+            File.WriteAllText(FilesCache.CalcCachePathForFile(secure), "clear");
+            FilesCache.Instance.Add("/secure/dir/report.pdf.calverel", cached);
+            FilesCache.Instance.AdjustCacheToDirectoryRename("/secure/dir", "/secure/dir2");
+            Assert.True(Directory.Exists(FilesCache.CalcCachePathForFile("/secure/dir2")));
+            FilesCache.Instance.RenameEncryptedPath("/secure/dir2/report.pdf.calverel", "/secure/dir2/Report.pdf.calverel");
+            Assert.Equal(cached, FilesCache.Instance.GetCachedPathForFile("/secure/dir2/Report.pdf.calverel"));
+            Assert.True(FilesCache.Instance.UnregisterReference("/secure/dir2/Report.pdf.calverel"));
+            FilesCache.Instance.Remove("/secure/dir2/Report.pdf.calverel");
         }
 
         [Fact]
@@ -218,6 +233,7 @@ namespace Tests
             Assert.False(AutoLogoff.IsLoggedOff);
             Assert.Equal(new[] { "AutoLogoff True", "AutoLogoff False" }, changes);
             Assert.Equal(AccessManager.AccessType.AutoLogoff, Assert.Single(prompts));
+            Assert.False(CalverelUnlocker.ShowUnlockScreen(AccessManager.AccessType.AutoLogoff));
             AutoLogoff.Timeout = 21600;
             Assert.Equal("6 hours", AutoLogoff.TimeoutString);
         }

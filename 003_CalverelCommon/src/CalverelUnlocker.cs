@@ -49,9 +49,9 @@ namespace Calverel.Common
             if (UnlockScreen == null)
             {
                 CalverelLogger.Error("ShowUnlockScreenDelegate is null");
+                return false;
             }
-            // The timeout reset runs before the screen is shown, whether or not UnlockScreen is
-            // set.
+            // The timeout reset runs before the screen is shown.
             ResetPromptTimeout(type);
             // Passes timeoutSeconds through unchanged; the default of 0 is forwarded as is.
             return UnlockScreen(type, timeoutSeconds);

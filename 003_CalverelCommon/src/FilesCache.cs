@@ -250,9 +250,8 @@ namespace Calverel.Common
         }
 
         /// <summary>
-        /// Moves the mapping and the reference count to a new key. It throws ArgumentException if
-        /// the old key is unknown. _lastCloseTimes and the persisted pair store are not updated
-        /// here.
+        /// Moves the mapping, its persisted pair and the reference count to a new key. It throws
+        /// ArgumentException if the old key is unknown. _lastCloseTimes is not updated here.
         /// </summary>
         public void RenameEncryptedPath(string oldEncryptedPath, string newEncryptedPath, string newCachedPath = null)
         {
@@ -268,19 +267,20 @@ namespace Calverel.Common
                 }
 
                 CachedFile value = _cachedFiles[oldEncryptedPath];
-                // If no new cached path is given, a default path is computed from the new name.
-                // The file on disk is not moved.
-                value.CachedPath = newCachedPath ?? CalcCachePathForFile(newEncryptedPath);
-                _cachedFiles[newEncryptedPath] = value;
-
+                // If no new cached path is given, the cached copy stays where it is.
+                value.CachedPath = newCachedPath ?? value.CachedPath;
                 _cachedFiles.Remove(oldEncryptedPath);
+                _cachedFiles[newEncryptedPath] = value;
+                Cache.CacheManager.Instance.AddFilePairToCache(value.CachedPath, newEncryptedPath);
+
                 _referenceCounter.Rename(oldEncryptedPath, newEncryptedPath);
             }
         }
 
         /// <summary>
         /// On a directory rename, moves the cached folder and rekeys every mapping whose key starts
-        /// with the old path. It does nothing if the cached path is not an existing directory.
+        /// with the old path. It does nothing if the folder's default cached path is not an
+        /// existing directory.
         /// </summary>
         public void AdjustCacheToDirectoryRename(string path, string newPath)
         {
@@ -294,16 +294,13 @@ namespace Calverel.Common
 
             lock (_lock)
             {
-                // GetCachedPathForFile returns null unless path is a mapped key whose cached copy
-                // is an existing file. So for a directory, Directory.Exists is false unless the
-                // mapped value itself is a folder.
-                string cachePath = GetCachedPathForFile(path);
+                string cachePath = CalcCachePathForFile(path);
                 if (Directory.Exists(cachePath) == false)
                 {
                     return;
                 }
 
-                var newCachePath = GetCachedPathForFile(newPath);
+                var newCachePath = CalcCachePathForFile(newPath);
                 Directory.Move(cachePath, newCachePath);
 
                 var keys = _cachedFiles.Keys.ToArray();
@@ -612,32 +609,23 @@ namespace Calverel.Common
             _traceSourceFilesCache.TraceInformation("{0}()",
                 MethodInfo.GetCurrentMethod().Name);
 
-            // These locks are on the collections themselves, not on _lock, so they do not exclude
-            // methods that lock _lock.
-            lock (_cachedFiles)
+            // The cached copies are deleted while their mappings still name them.
+            DeleteCachedFiles();
+
+            lock (_lock)
             {
                 _cachedFiles.Clear();
-            }
-
-            lock (_referenceCounter)
-            {
                 _referenceCounter.Clear();
-            }
-
-            lock (_lastCloseTimes)
-            {
                 _lastCloseTimes.Clear();
             }
 
             Cache.CacheManager.Instance.RemoveFilesFromCache();
-
-            DeleteCachedFiles();
         }
 
         /// <summary>
-        /// Skips files whose mapped key still has references. For other files it drops any mapping,
-        /// pending expiry and persisted pair, after first clearing a read-only attribute. Unmapped
-        /// files are skipped after the attribute change.
+        /// Skips files whose mapped key still has references. Other mapped files are deleted, with
+        /// their mapping, pending expiry and persisted pair, after first clearing a read-only
+        /// attribute. Unmapped files are skipped after the attribute change.
         /// </summary>
         public void DeleteCachedFiles()
         {
@@ -647,8 +635,6 @@ namespace Calverel.Common
             foreach (var filePath in allCachedFiles)
             {
                 var encryptedPath = GetSecurePathForCachedPath(filePath);
-                // The call from DeleteCache runs after every mapping is cleared, so each lookup
-                // finds no key and every file takes the skip branch.
                 if (!string.IsNullOrEmpty(encryptedPath) && _referenceCounter.IsReferenced(encryptedPath))
                 {
                     continue;
@@ -668,8 +654,9 @@ namespace Calverel.Common
 
                     if (string.IsNullOrEmpty(encryptedPath))
                         continue;
-                    
-                    lock (_cachedFiles)
+
+                    File.Delete(filePath);
+                    lock (_lock)
                     {
                         if (_cachedFiles.ContainsKey(encryptedPath))
                         {
@@ -677,7 +664,7 @@ namespace Calverel.Common
                         }
                     }
 
-                    lock (_lastCloseTimes)
+                    lock (_lock)
                     {
                         if (_lastCloseTimes.Contains(encryptedPath))
                         {
@@ -722,7 +709,7 @@ namespace Calverel.Common
                 MethodInfo.GetCurrentMethod().Name,
                 cachedPath);
 
-            lock (_cachedFiles)
+            lock (_lock)
             {
                 var encryptedUUIDPathCachedFile = _cachedFiles.FirstOrDefault(x => x.Value.CachedPath == cachedPath);
                 return encryptedUUIDPathCachedFile.Key;
@@ -741,7 +728,7 @@ namespace Calverel.Common
 
             var pairs = new Dictionary<string, string>();
             Cache.CacheManager.Instance.GetFilePairsFromCache(pairs);
-            lock (_cachedFiles)
+            lock (_lock)
             {
                 foreach (var pair in pairs)
                 {

@@ -20,8 +20,9 @@ namespace Calverel.Common
                 if (!_dir.ContainsKey(oldKey))
                     return;
 
-                _dir[newKey] = _dir[oldKey];
-                _dir.Remove(oldKey);   
+                var count = _dir[oldKey];
+                _dir.Remove(oldKey);
+                _dir[newKey] = count;
             }
         }
 

@@ -30,7 +30,7 @@ namespace Calverel.Common
         {
             // The action's result is a dummy null, so the condition is asked without it; returning
             // true retries.
-            Do<object>(() => { action(); return null; }, actionOnException, obj => retryCondition(), retryCount, initialSleepTime, sleepFactor);
+            Do<object>(() => { action(); return null; }, actionOnException, retryCondition == null ? (Func<object, bool>)null : obj => retryCondition(), retryCount, initialSleepTime, sleepFactor);
 
         }
         /// <summary>

@@ -947,7 +947,10 @@ namespace Calverel.Common.Cache
                                         CalverelLogger.Info("User table: user_name column has a NOT NULL constraint");
                                         // Returns at once with the rebuild result and skips the
                                         // rest of the check. The recreated table comes from
-                                        // CreateDbQuery, so its columns are already complete.
+                                        // CreateDbQuery, so its columns are already complete. The
+                                        // reader is closed first, as its read lock would stop the
+                                        // drop.
+                                        reader.Close();
                                         return FixUserNameConstraint();                                        
                                     }
                                 }
