@@ -138,8 +138,8 @@ namespace Calverel.Common
 
         /// <summary>
         /// Any exception, such as a malformed URL, is logged with the ParsePac setting and answered
-        /// with the default proxy, so the result is null only when no default proxy is available
-        /// either.
+        /// with the default proxy, so the result is null only for a URL the default proxy bypasses,
+        /// or when no default proxy is available either.
         /// </summary>
         private static IWebProxy GetProxyForUrl(string url)
         {
