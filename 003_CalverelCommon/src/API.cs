@@ -89,10 +89,13 @@ namespace Calverel.Common
         {
             try
             {
-                // The boolean result is not checked: whatever pair UsersCache holds afterwards
-                // becomes _oAuthDict and Success is returned. Only a WebException changes the
-                // outcome, mapped to a code by HandleWebException; other exceptions propagate.
-                XAuthAuthorizer.AcquireAccessToken(XAuthAuthorizer.Call.OtpSendCode, user);
+                // Success is returned whether or not a token pair came back; a reply without one
+                // leaves _oAuthDict as it was. Only a WebException changes the outcome, mapped to a
+                // code by HandleWebException; other exceptions propagate.
+                if (!XAuthAuthorizer.AcquireAccessToken(XAuthAuthorizer.Call.OtpSendCode, user))
+                {
+                    return (int) CalverelErrorCode.Success;
+                }
                 var accessTokens = new StringDictionary
                 {
                     {AccessTokenKey, UsersCache.GetValue(UsersCache.AccessToken)},
