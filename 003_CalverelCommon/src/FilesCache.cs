@@ -662,10 +662,7 @@ namespace Calverel.Common
                         {
                             _cachedFiles.Remove(encryptedPath);
                         }
-                    }
 
-                    lock (_lock)
-                    {
                         if (_lastCloseTimes.Contains(encryptedPath))
                         {
                             _lastCloseTimes.Remove(encryptedPath);

@@ -49,9 +49,7 @@ namespace Calverel.Common
 		/// </summary>
 		public static string BuildQueryString (NameValueCollection col)
 		{
-			var qs = "?";
-			qs += string.Join("&", col.AllKeys.SelectMany (key => col.GetValues(key).Select (value => Uri.EscapeDataString(key) + "=" + Uri.EscapeDataString(value))));
-			return qs;
+			return "?" + BuildPostString (col);
 		}
 
 		public static string BuildPostString (NameValueCollection col)

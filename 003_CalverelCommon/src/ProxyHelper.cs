@@ -153,11 +153,12 @@ namespace Calverel.Common
                 }
                 // Without PAC parsing, the address the default proxy picks for this URL is wrapped
                 // in a new WebProxy with no credentials set; a URL it bypasses gets none.
-                if (WebRequest.DefaultWebProxy.IsBypassed(new Uri(url)))
+                var destination = new Uri(url);
+                if (WebRequest.DefaultWebProxy.IsBypassed(destination))
                 {
                     return null;
                 }
-                var proxyUri = WebRequest.DefaultWebProxy.GetProxy(new Uri(url));
+                var proxyUri = WebRequest.DefaultWebProxy.GetProxy(destination);
                 var proxy = new WebProxy(proxyUri);
                 return proxy;
             }
