@@ -141,14 +141,14 @@ namespace Drivers
                     // The CbFs calls report the reboot flag as a uint; any non-zero value means a
                     // reboot is needed.
                     uint reboot = 0;
-                    var pathTocab = Path.Combine(GetRunningDirectory(), "cbfs.cab");
+                    var pathToCab = Path.Combine(GetRunningDirectory(), "cbfs.cab");
                     if (action.Equals(Install, StringComparison.CurrentCultureIgnoreCase))
                     {
-                        CallbackFileSystem.Install(pathTocab, Guid, Environment.SystemDirectory, false, 2u, ref reboot);
+                        CallbackFileSystem.Install(pathToCab, Guid, Environment.SystemDirectory, false, 2u, ref reboot);
                     }
                     else if (action.Equals(Uninstall, StringComparison.CurrentCultureIgnoreCase))
                     {
-                        CallbackFileSystem.Uninstall(pathTocab, Guid, Environment.SystemDirectory, ref reboot);
+                        CallbackFileSystem.Uninstall(pathToCab, Guid, Environment.SystemDirectory, ref reboot);
                     }
                     else
                     {

@@ -139,23 +139,23 @@ namespace Calverel
 
 				Intent intent = currentActivity.PackageManager.GetLaunchIntentForPackage("com.dropbox.android");
 
-				var ShowWelcome = new AlertDialog.Builder(currentActivity);
-				ShowWelcome.SetMessage(string.Format("You can now open Calverel files from Dropbox.{0}", intent != null ? "\n\nWould you like to open Dropbox now?" : string.Empty));
-				ShowWelcome.SetTitle("Welcome to Calverel");
-				ShowWelcome.SetNeutralButton("Dismiss", (sender, e) => {
+				var welcomeAlert = new AlertDialog.Builder(currentActivity);
+				welcomeAlert.SetMessage(string.Format("You can now open Calverel files from Dropbox.{0}", intent != null ? "\n\nWould you like to open Dropbox now?" : string.Empty));
+				welcomeAlert.SetTitle("Welcome to Calverel");
+				welcomeAlert.SetNeutralButton("Dismiss", (sender, e) => {
 				});
 
 				if (intent != null)
 				{
-					ShowWelcome.SetPositiveButton("Open Dropbox", (sender, e) => {
+					welcomeAlert.SetPositiveButton("Open Dropbox", (sender, e) => {
 						currentActivity.StartActivity(intent);
 					});
 				}
 
-				ShowWelcome.SetCancelable(false);
+				welcomeAlert.SetCancelable(false);
 
 				currentActivity.RunOnUiThread(() => {
-					ShowWelcome.Show();
+					welcomeAlert.Show();
 				});
 			}
 		}

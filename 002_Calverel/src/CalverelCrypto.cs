@@ -38,11 +38,11 @@ namespace Calverel
 		public static string Encrypt(string plainText, string entropy)
 		{
 			byte[] clearBytes = Encoding.UTF8.GetBytes(plainText);
-			byte[] salt = Convert.FromBase64String(entropy);
+			byte[] key = Convert.FromBase64String(entropy);
 
 			RijndaelManaged rm = new RijndaelManaged();
 			rm.Mode = CipherMode.CBC;
-			ICryptoTransform ict = rm.CreateEncryptor(salt, CalverelCrypto.salt);
+			ICryptoTransform ict = rm.CreateEncryptor(key, salt);
 			MemoryStream memStrm = new MemoryStream();
 			CryptoStream encStrm = new CryptoStream(memStrm, ict, CryptoStreamMode.Write);
 			encStrm.Write(clearBytes, 0, clearBytes.Length);
@@ -58,19 +58,19 @@ namespace Calverel
 		public static string Decrypt(string cipherText, string entropy)
 		{
 			byte[] cipherBytes = Convert.FromBase64String(cipherText);
-			byte[] salt = Convert.FromBase64String(entropy);
+			byte[] key = Convert.FromBase64String(entropy);
 			RijndaelManaged rm = new RijndaelManaged();
 
 			rm.Mode = CipherMode.CBC;
-			ICryptoTransform ict = rm.CreateDecryptor(salt, CalverelCrypto.salt);
+			ICryptoTransform ict = rm.CreateDecryptor(key, salt);
 			MemoryStream memStrm = new MemoryStream(cipherBytes);
-			CryptoStream encStrm = new CryptoStream(memStrm, ict , CryptoStreamMode.Read);
+			CryptoStream decStrm = new CryptoStream(memStrm, ict , CryptoStreamMode.Read);
 
 			byte[] decryptedBytes = new byte[cipherBytes.Length];
 
-			int byteCount = encStrm.Read(decryptedBytes, 0, decryptedBytes.Length);
+			int byteCount = decStrm.Read(decryptedBytes, 0, decryptedBytes.Length);
 			memStrm.Close ();
-			encStrm.Close ();
+			decStrm.Close ();
 
 			return Encoding.UTF8.GetString (decryptedBytes, 0, byteCount);
 		}

@@ -70,17 +70,17 @@ namespace Calverel
 
             NotificationCompat.Builder notificationBuilder = new NotificationCompat.Builder(context);
             notificationBuilder.SetSmallIcon(Resource.Drawable.icon);
-            Notification notification2 = notificationBuilder.Build();
+            Notification notification = notificationBuilder.Build();
 
             Intent logoffIntent = new Intent(context, typeof(SignInActivity));
             logoffIntent.PutExtra("operation", "quit");
             // Touching the notification opens sign-in with the "quit" operation; UpdateCurrent
             // replaces the extras of an existing matching intent.
             PendingIntent pendingIntent = PendingIntent.GetActivity(context, 0, logoffIntent, PendingIntentFlags.UpdateCurrent);
-            notification2.SetLatestEventInfo(context, "Calverel", "Touch to lock your account.", pendingIntent);
+            notification.SetLatestEventInfo(context, "Calverel", "Touch to lock your account.", pendingIntent);
             
             // The same id is used so a later StopForeground clears this notification.
-            context.StartForeground(FOREGROUND_ID, notification2);
+            context.StartForeground(FOREGROUND_ID, notification);
         }
 
         public static void StopForegroundService()

@@ -137,7 +137,7 @@ namespace Calverel
             {
                 // Decryption runs on a pool thread so the spinner keeps animating; any UI work
                 // after it must marshal back via RunOnUiThread.
-                var task1 = new Task(() =>
+                var task = new Task(() =>
                 {
                     CalverelFiles file = new CalverelFiles();
                     int result;
@@ -152,7 +152,7 @@ namespace Calverel
                     }
                     HandleResult(result, file, filename);
                 });
-                task1.Start();
+                task.Start();
             }
             catch { }
         }
@@ -256,14 +256,14 @@ namespace Calverel
                 {
                     try
                     {
-                        var task1 = new Task(() =>
+                        var task = new Task(() =>
                         {
                             currentActivity.StartActivity(intent);
                             // The activity is finished right after launching the viewer so Back
                             // returns to the main activity.
                             currentActivity.Finish(); //finish CalverelDownloads : Activity in order to get back to the main activity when pressing back
                         });
-                        task1.Start();
+                        task.Start();
                     }
                     catch { }
                 }

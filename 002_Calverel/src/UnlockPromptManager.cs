@@ -10,8 +10,8 @@ namespace Calverel
     /// </summary>
     public class UnlockPromptManager
     {
-        private static DateTime _logoffLastPrompTime = DateTime.MinValue;
-        private static DateTime _offlineLastPrompTime = DateTime.MinValue;
+        private static DateTime _logoffLastPromptTime = DateTime.MinValue;
+        private static DateTime _offlineLastPromptTime = DateTime.MinValue;
         private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(20);
         private static readonly object Lock = new object();
 
@@ -51,12 +51,12 @@ namespace Calverel
                 switch (type)
                 {
                     case AccessManager.AccessType.Offline:
-                        _offlineLastPrompTime = DateTime.Now;
+                        _offlineLastPromptTime = DateTime.Now;
                         break;
                     case AccessManager.AccessType.AutoLogoff:
                     case AccessManager.AccessType.OutsideWorkingHours:
                     case AccessManager.AccessType.ManualLogoff:
-                        _logoffLastPrompTime = DateTime.Now;
+                        _logoffLastPromptTime = DateTime.Now;
                         break;
                 }
             }

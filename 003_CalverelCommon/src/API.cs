@@ -186,14 +186,14 @@ namespace Calverel.Common
         }
 
 		//synchronous
-		public static string GetKeyFromServerWithMetadata(CalverelHeader header, string metadata, string fileName, out string cacheFingerprint, out string cacheJson, out bool isCahceAllowed, string timestamp = null, bool requestOffline = false)
+		public static string GetKeyFromServerWithMetadata(CalverelHeader header, string metadata, string fileName, out string cacheFingerprint, out string cacheJson, out bool isCacheAllowed, string timestamp = null, bool requestOffline = false)
         {
             // Asks the server for a file key by fingerprint. It sends the header version, metadata
             // and path, an optional timestamp, and an operation of CACHE for offline requests or
             // READ otherwise. The key is returned and also written to cacheJson, and
             // cacheFingerprint is set to the header's fingerprint. Errors are not caught, so a
             // WebException reaches the caller.
-            isCahceAllowed = false;
+            isCacheAllowed = false;
             CreateOAuthDictionary();
             var uri = CalverelRequest.FetchKeyUri + header.FingerPrint;
 
@@ -252,11 +252,11 @@ namespace Calverel.Common
 				var dict = Json.Parse(responseString);
 
 				// Any value other than the exact string "0" allows caching: "3600" sets
-				// isCahceAllowed true, while "0" leaves it at its initial false.
+				// isCacheAllowed true, while "0" leaves it at its initial false.
 				string cacheLifetime = dict["cache_lifetime"];
 				if (cacheLifetime != "0")
 				{
-					isCahceAllowed = true;
+					isCacheAllowed = true;
 				}
 
 				cacheFingerprint = header.FingerPrint;
@@ -436,11 +436,11 @@ namespace Calverel.Common
 				throw new Exception("could not get user's data from server");
 		    }
 			
-			var cacheLifetimeJavaString = jResponse["cache_lifetime"] as string;
-			if (cacheLifetimeJavaString == null)
+			var cacheLifetime = jResponse["cache_lifetime"] as string;
+			if (cacheLifetime == null)
 			{
 				// Fallback cache lifetime, kept as a string like the server's value.
-				cacheLifetimeJavaString = "172800";
+				cacheLifetime = "172800";
 			}
 
 		    var team = jResponse["team"] as string;
@@ -486,11 +486,11 @@ namespace Calverel.Common
                 jResponse["pwd_changed_time"] != null)
             {
                 passwordChangedTime = jResponse["pwd_changed_time"] as string;
-                var cachedPassowrdChangedTime = UsersCache.GetValue(UsersCache.PasswordChanged);
+                var cachedPasswordChangedTime = UsersCache.GetValue(UsersCache.PasswordChanged);
                 // A password change since the cached time forces the login screen and stops here,
                 // skipping the writes below, so the old time stays cached. Only a null cached
                 // value is exempt; a cached empty string counts as different.
-                if (cachedPassowrdChangedTime != null && passwordChangedTime != cachedPassowrdChangedTime)
+                if (cachedPasswordChangedTime != null && passwordChangedTime != cachedPasswordChangedTime)
                 {
                     InitLibrary.ShowLoginScreen(false);
                     return;
@@ -567,7 +567,7 @@ namespace Calverel.Common
 			UsersCache.SetValue(UsersCache.PublicKey, key);
             UsersCache.SetValue(UsersCache.PublicKeyId, keyId);
             UsersCache.SetValue(UsersCache.Team, team);
-		    UsersCache.SetValue(UsersCache.CacheLifetime, cacheLifetimeJavaString);
+		    UsersCache.SetValue(UsersCache.CacheLifetime, cacheLifetime);
 	        UsersCache.SetValue(UsersCache.AutoLogoffTimeout, autoLogoffTimeout);
             UsersCache.SetValue(UsersCache.PasswordChanged, passwordChangedTime);
             UsersCache.SetValue(UsersCache.CacheInvalidationTime, cacheInvalidationTime);
@@ -755,11 +755,11 @@ namespace Calverel.Common
         {
             string cacheFingerprint;
             string cacheJson;
-            bool isCahceAllowed;
+            bool isCacheAllowed;
             try
             {
                 var header = new CalverelHeader {FingerPrint = call.FingerPrint, Version = call.HeaderVersion};
-                APIHelper.GetKeyFromServerWithMetadata(header, call.Metadata, call.FileName, out cacheFingerprint, out cacheJson, out isCahceAllowed, call.Timestamp);
+                APIHelper.GetKeyFromServerWithMetadata(header, call.Metadata, call.FileName, out cacheFingerprint, out cacheJson, out isCacheAllowed, call.Timestamp);
             }
             catch (WebException e)
             {
@@ -867,7 +867,7 @@ namespace Calverel.Common
         public static void Reset()
         {
             var now = DateTime.Now;
-            var thread = new Task(() =>
+            var task = new Task(() =>
             {
                 lock(SyncObj)
                 {
@@ -877,7 +877,7 @@ namespace Calverel.Common
                 UsersCache.SetValue(UsersCache.AutoLogoffLastOperation, _lastOperation.ToString());
             });
 
-            thread.Start();
+            task.Start();
         }
 
         /// <summary>
@@ -1301,8 +1301,8 @@ namespace Calverel.Common
             CalverelLogger.Info("Blocking device...", null);
             if (UsersCache.IsLoggedIn)
             {
-                var thread = new Task(() => CalverelMessageBox.ShowBox((int)CalverelErrorCode.DeviceBlocked, false, null));
-                thread.Start();
+                var task = new Task(() => CalverelMessageBox.ShowBox((int)CalverelErrorCode.DeviceBlocked, false, null));
+                task.Start();
             }
 
             SignOut(true);

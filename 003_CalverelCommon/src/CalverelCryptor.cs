@@ -11,7 +11,7 @@ namespace Calverel.Common
         private const string CalverelUserKey = "calverel_user";
         private const string ClearFileIdentifierKey = "clear_file_identifier";
 
-        public static bool GetMetadataForForFile(string filePath, out string metadata)
+        public static bool GetMetadataForFile(string filePath, out string metadata)
         {
             metadata = null;
 
@@ -25,7 +25,7 @@ namespace Calverel.Common
             }
             catch (Exception e)
             {
-                CalverelLogger.Error("GetMetadataForForFile", e);
+                CalverelLogger.Error("GetMetadataForFile", e);
             }
 
             return false;

@@ -40,7 +40,7 @@ namespace Calverel.Common
             if (!path.EndsWith(Extension, StringComparison.OrdinalIgnoreCase) ||
                 !CalverelCryptor.GetHeaderJsonForFile(path, out headerJson) ||
                 !CalverelCryptor.GetFileVersion(path, out version) ||
-                !CalverelCryptor.GetMetadataForForFile(path, out metadata))
+                !CalverelCryptor.GetMetadataForFile(path, out metadata))
             {
                 return CalverelResult.InvalidFileFormat;
             }

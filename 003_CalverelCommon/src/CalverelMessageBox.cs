@@ -22,15 +22,15 @@ namespace Calverel.Common
             YesNoCancel
         }
 
-        public delegate DialogResult ShowBox1(string txtMessage, string name = null, string title = "Calverel Error", string cancelButton = "Dismiss");
+        public delegate DialogResult ShowBoxWithTitle(string txtMessage, string name = null, string title = "Calverel Error", string cancelButton = "Dismiss");
 
-        public delegate DialogResult ShowBox2(string txtMessage, out bool ignore, bool ignoreErrors, string name = null);
+        public delegate DialogResult ShowBoxWithIgnore(string txtMessage, out bool ignore, bool ignoreErrors, string name = null);
 
-        public delegate DialogResult ShowBox3(string txtMessage, MessageBoxButtons buttons, string name = null, string yesButton = null, string cancelButton = null, string title = null);
+        public delegate DialogResult ShowBoxWithButtons(string txtMessage, MessageBoxButtons buttons, string name = null, string yesButton = null, string cancelButton = null, string title = null);
 
-        public static ShowBox1 showBox1;
-        public static ShowBox2 showBox2;
-        public static ShowBox3 showBox3;
+        public static ShowBoxWithTitle showBoxWithTitle;
+        public static ShowBoxWithIgnore showBoxWithIgnore;
+        public static ShowBoxWithButtons showBoxWithButtons;
 
         /// <summary>
         /// Shows the catalogue message for a result code; with ignoreErrors the user may choose to
@@ -42,10 +42,10 @@ namespace Calverel.Common
             if (ignoreErrors)
             {
                 bool ignore;
-                return showBox2(message.Content, out ignore, true, name);
+                return showBoxWithIgnore(message.Content, out ignore, true, name);
             }
 
-            return showBox1(message.Content, name, message.Title);
+            return showBoxWithTitle(message.Content, name, message.Title);
         }
     }
 }

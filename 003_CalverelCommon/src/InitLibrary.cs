@@ -65,12 +65,12 @@ namespace Calverel.Common
 			return true;
 		}
 
-		public static bool MessageBox (CalverelMessageBox.ShowBox1 box1, CalverelMessageBox.ShowBox2 box2,
-		                               CalverelMessageBox.ShowBox3 box3)
+		public static bool MessageBox (CalverelMessageBox.ShowBoxWithTitle boxWithTitle, CalverelMessageBox.ShowBoxWithIgnore boxWithIgnore,
+		                               CalverelMessageBox.ShowBoxWithButtons boxWithButtons)
 		{
-			CalverelMessageBox.showBox1 = box1;
-			CalverelMessageBox.showBox2 = box2;
-			CalverelMessageBox.showBox3 = box3;
+			CalverelMessageBox.showBoxWithTitle = boxWithTitle;
+			CalverelMessageBox.showBoxWithIgnore = boxWithIgnore;
+			CalverelMessageBox.showBoxWithButtons = boxWithButtons;
 			return true;
 		}
 

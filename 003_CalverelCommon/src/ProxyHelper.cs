@@ -176,7 +176,7 @@ namespace Calverel.Common
         /// </summary>
         private static WebProxy GetProxyForUrlUsingPac(string destinationUrl, string pacUri, bool logEnabled = false)
         {
-            var logEnabled1 = logEnabled || logEnabledOnce;
+            var shouldLog = logEnabled || logEnabledOnce;
 
             // The session handle is closed after both lookups, whatever their outcome.
             var sessionHandle = WinHttpOpen("User", WINHTTP_ACCESS_TYPE_DEFAULT_PROXY, IntPtr.Zero, IntPtr.Zero, 0);
@@ -222,9 +222,9 @@ namespace Calverel.Common
             var proxylist = proxyInfo.lpszProxy;
             // A null or empty proxy list is passed on unchanged; otherwise it is narrowed to the
             // last valid host:port entry.
-            proxylist = string.IsNullOrEmpty(proxyInfo.lpszProxy) ? proxylist : ParseProxy(proxyInfo.lpszProxy, logEnabled1);
+            proxylist = string.IsNullOrEmpty(proxyInfo.lpszProxy) ? proxylist : ParseProxy(proxyInfo.lpszProxy, shouldLog);
 
-            if (logEnabled1)
+            if (shouldLog)
             {
                 CalverelLogger.Info(string.Format("GetProxyForUrlUsingPac: isSuccess {0}, errcode {1}, pacUri {2}, customPac {3}, Url {4}, pacProxy {5}, result {6}",
                     success,

@@ -150,14 +150,14 @@ namespace Calverel.Common
             }
             // Query-string values are signed but stay in the URI, and the base string uses the URI
             // without its query.
-            var questions = HttpUtility.ParseQueryString(uri.Query);
-            foreach (string key in questions)
+            var queryParameters = HttpUtility.ParseQueryString(uri.Query);
+            foreach (string key in queryParameters)
             {
                 // A query part with no "=" gives a null key, which cannot be added to the
                 // dictionary.
                 if (key != null)
                 {
-                    parameters.Add(key, CalverelRequest.PercentEncode(questions[key]));
+                    parameters.Add(key, CalverelRequest.PercentEncode(queryParameters[key]));
                 }
             }
             string signatureBase = MakeSignature(method, uri.GetLeftPart(UriPartial.Path), parameters);
@@ -170,7 +170,7 @@ namespace Calverel.Common
         /// <summary>
         /// Returns the given number of random characters from lower-case letters and digits.
         /// </summary>
-        private static string RandomNumberGeneratorCryptoServiceProviderMethod(int length)
+        private static string MakeRandomString(int length)
         {
             const string chars = "abcdefghijklmnopqrstuvwxyz1234567890";
             char[] charsarr = chars.ToCharArray();
@@ -194,7 +194,7 @@ namespace Calverel.Common
 
         private static string MakeNonce()
         {
-            string nonce = RandomNumberGeneratorCryptoServiceProviderMethod(16);
+            string nonce = MakeRandomString(16);
             return nonce;
         }
 
