@@ -39,7 +39,7 @@ namespace Calverel
 		{
 			base.OnResume();
 
-			bool didUnlockSuccessfully = Intent.GetBooleanExtra("pin_code_confirmed", false) && CalverelDataProtectionAPI.GetEncryptionKey() != null;
+			bool didUnlockSuccessfully = Intent.GetBooleanExtra(SKConstants.SKPinCodeConfirmedKey, false) && CalverelDataProtectionAPI.GetEncryptionKey() != null;
 			if (didUnlockSuccessfully)
 			{
 				LoadCache();
@@ -163,8 +163,8 @@ namespace Calverel
 			if (shouldShowPinEntryScreen)
 			{
 				Intent pinIntent = new Intent(currentActivity, typeof(PinCodeActivity));
-				pinIntent.PutExtra("is_start", true);
-				pinIntent.PutExtra("type", 1);
+				pinIntent.PutExtra(SKConstants.SKPinCodeIntentArgumentIsStartKey, true);
+				pinIntent.PutExtra(SKConstants.SKPinCodeIntentArgumentTypeKey, (int)PinCodeActivity.Type.Enter);
 				currentActivity.StartActivity(pinIntent);
 				return;
 			}

@@ -87,7 +87,7 @@ namespace Calverel
 				Finish ();
 			}catch (Exception exception){
 				CalverelLogger.Error ("SingleSignOn failed to sign in", exception);
-				int errorNumber = 401;
+				int errorNumber = CalverelResult.GeneralFatal;
 				if(exception is System.Net.WebException)
 				{
 					errorNumber = CalverelRequest.HandleWebException(exception as System.Net.WebException);

@@ -199,14 +199,14 @@ namespace Calverel{
 				CalverelMessage.Message msg;
 				if (exception is WebException) {
 					var errorNumber = CalverelRequest.HandleWebException (exception as WebException);
-					if(errorNumber == 4019)
+					if(errorNumber == CalverelResult.Retry)
 					{
 						//switch 4019 "Incorrect password" to 4018 "Invalid Credentials"
-						errorNumber = 4018;
+						errorNumber = CalverelResult.InvalidUserNameOrPassword;
 					}
 					msg = CalverelMessage.MessageForResult (errorNumber);
 				} else {
-					msg = CalverelMessage.MessageForResult (401);
+					msg = CalverelMessage.MessageForResult (CalverelResult.GeneralFatal);
 				}
 				CalverelMessageBox.ShowBox(msg.Content, null, msg.Title, "Dismiss");
 			}
@@ -222,10 +222,10 @@ namespace Calverel{
 		void SendOTPCodeToUser(CalverelUser calverelUser)
 		{
 			try{
-				var res = APIHelper.RequestToSendOtpCode (calverelUser);
-				if(res != 0)
+				var result = APIHelper.RequestToSendOtpCode (calverelUser);
+				if(result != CalverelResult.Success)
 				{
-					CalverelMessage.Message msg = CalverelMessage.MessageForResult(res);
+					CalverelMessage.Message msg = CalverelMessage.MessageForResult(result);
 					CalverelMessageBox.ShowBox(msg.Content, null, msg.Title, "Dismiss");
 				}
 			}

@@ -190,7 +190,7 @@ namespace Calverel
                 // tell it apart from a plain logout.
                 CalverelLogin.SignOut(currentActivity, "DEVICE_BLOCKED");
             }
-            else if (result > 4000)
+            else if (result > CalverelResult.ServerErrorCodes)
             {
                 // show corresponding error message
                 string message = CalverelMessage.MessageForResult(result).Content;

@@ -112,7 +112,7 @@ namespace Calverel.Common
             // its last backslash is past index 247. E.g. 250 characters with the last backslash at
             // 240 pass, at 249 fail.
             if (path.Length < MaxDirPath) return false;
-            return path.Length > MaxPath || path.LastIndexOf('\\') > 247;
+            return path.Length > MaxPath || path.LastIndexOf('\\') >= MaxDirPath;
 
         }
 
@@ -129,7 +129,7 @@ namespace Calverel.Common
 
         #endregion
 
-        #region Singelton Data Members
+        #region Singleton Data Members
 
         private static readonly object SyncRoot = new Object();
 
