@@ -97,7 +97,7 @@ namespace Calverel
         {
             StopForegroundService();
             App.Current.UnbindService();
-            global::Android.App.Application.Context.StopService(new global::Android.Content.Intent(global::Android.App.Application.Context, typeof(KeyService)));
+            Application.Context.StopService(new Intent(Application.Context, typeof(KeyService)));
         }
     }
 
@@ -198,15 +198,15 @@ namespace Calverel
             new Task(() =>
             {
                 // Started as well as bound so the service outlives the binding.
-                global::Android.App.Application.Context.StartService(new global::Android.Content.Intent(global::Android.App.Application.Context, typeof(KeyService)));
+                Application.Context.StartService(new Intent(Application.Context, typeof(KeyService)));
                 keyServiceConnection = new KeyServiceConnection(null);
                 keyServiceConnection.ServiceConnected += (sender, e) =>
                 {
                     KeyServiceConnected(this, e);
                 };
 
-                global::Android.Content.Intent serviceIntent = new global::Android.Content.Intent(global::Android.App.Application.Context, typeof(KeyService));
-                global::Android.App.Application.Context.BindService(serviceIntent, keyServiceConnection, Bind.AutoCreate);
+                Intent serviceIntent = new Intent(Application.Context, typeof(KeyService));
+                Application.Context.BindService(serviceIntent, keyServiceConnection, Bind.AutoCreate);
             }).Start();
         }
 
@@ -231,7 +231,7 @@ namespace Calverel
 
         public void UnbindService()
         {
-            global::Android.App.Application.Context.UnbindService(keyServiceConnection);
+            Application.Context.UnbindService(keyServiceConnection);
         }
     }
 }

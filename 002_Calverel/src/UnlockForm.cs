@@ -52,7 +52,7 @@ namespace Calverel
                 Android.App.Activity currentActivity = ((SKApplication)Android.App.Application.Context).getCurrentActivity();
                 // Outside working hours is treated as the offline prompt, not a logoff, so it
                 // later marks the offline cache as unlocked.
-                bool loggedoff = state == CalverelOfflineAccess.State.OutsideWorkingHours ? false : true;
+                bool loggedoff = state != CalverelOfflineAccess.State.OutsideWorkingHours;
 
                 // With SSO the user unlocks with a PIN checked against the login, otherwise with
                 // the password that unlocks the cryptor.

@@ -51,18 +51,16 @@ namespace Calverel.Common
         /// </summary>
         public static void Login(CalverelUser user)
         {
-            var result = XAuthAuthorizer.AcquireAccessToken(XAuthAuthorizer.Call.SignIn, user);
-            if (!result)
+            if (!XAuthAuthorizer.AcquireAccessToken(XAuthAuthorizer.Call.SignIn, user))
             {
                 throw new Exception("Failed to acquire access token");
             }
 
-            var accessTokens = new StringDictionary
+            _oAuthDict = new StringDictionary
             {
                 {AccessTokenKey, UsersCache.GetValue(UsersCache.AccessToken)},
                 {AccessTokenSecret, UsersCache.GetValue(UsersCache.AccessSecret)}
             };
-            _oAuthDict = accessTokens;
         }
 
         /// <summary>
@@ -71,18 +69,16 @@ namespace Calverel.Common
         /// </summary>
         public static void Register(CalverelUser user)
         {
-            var result = XAuthAuthorizer.AcquireAccessToken(XAuthAuthorizer.Call.SignUp, user);
-            if (!result)
+            if (!XAuthAuthorizer.AcquireAccessToken(XAuthAuthorizer.Call.SignUp, user))
             {
                 throw new Exception("Failed to sign up");
             }
 
-            var accessTokens = new StringDictionary
+            _oAuthDict = new StringDictionary
             {
                 {AccessTokenKey, UsersCache.GetValue(UsersCache.AccessToken)},
                 {AccessTokenSecret, UsersCache.GetValue(UsersCache.AccessSecret)}
             };
-            _oAuthDict = accessTokens;
         }
 
         public static int RequestToSendOtpCode(CalverelUser user)
@@ -96,12 +92,11 @@ namespace Calverel.Common
                 {
                     return (int) CalverelErrorCode.Success;
                 }
-                var accessTokens = new StringDictionary
+                _oAuthDict = new StringDictionary
                 {
                     {AccessTokenKey, UsersCache.GetValue(UsersCache.AccessToken)},
                     {AccessTokenSecret, UsersCache.GetValue(UsersCache.AccessSecret)}
-                };  
-                _oAuthDict = accessTokens;
+                };
 
                 return (int) CalverelErrorCode.Success;
             }
@@ -329,8 +324,7 @@ namespace Calverel.Common
 			catch (WebException e)
 			{
 				response = null;
-				var code = CalverelRequest.HandleWebException(e);
-				return code;
+				return CalverelRequest.HandleWebException(e);
 			}
 		}
 
@@ -539,8 +533,7 @@ namespace Calverel.Common
             if (jResponse.ContainsKey("secure_folder_name") &&
                 jResponse["secure_folder_name"] != null)
             {
-                var responseSecureFolderName = jResponse["secure_folder_name"] as string;
-                secureFolderName = responseSecureFolderName;
+                secureFolderName = jResponse["secure_folder_name"] as string;
             }
 
             if (jResponse.ContainsKey("alert_poll_frequency") &&
@@ -600,8 +593,7 @@ namespace Calverel.Common
                     var secureFolder = oSecureFolder as Dictionary<string, object>;
                     thisSecureFolders.Add(secureFolder["path"] as string);
                 }
-                var ca = new CloudAccount(userName, type, thisSecureFolders);
-                cloudAccounts.Add(ca);
+                cloudAccounts.Add(new CloudAccount(userName, type, thisSecureFolders));
             }
 
             return cloudAccounts;
@@ -902,8 +894,7 @@ namespace Calverel.Common
                 UsersCache.SetValue(UsersCache.AutoLogoffReservedField, true.ToString());
             
                 _currentState = State.Locked;
-                var eventArgs = new AccessArgs(AccessManager.AccessType.AutoLogoff, true);
-                StateChanged(null, eventArgs);
+                StateChanged(null, new AccessArgs(AccessManager.AccessType.AutoLogoff, true));
             } 
         }
 
@@ -915,7 +906,7 @@ namespace Calverel.Common
         {
             lock (SyncObj)
             {
-                var shouldUpdateState = !(_currentState == State.Unlocked);
+                var shouldUpdateState = _currentState != State.Unlocked;
                 _currentState = State.Unlocked;
                 _lastOperation = DateTime.Now;
                 UsersCache.SetValue(UsersCache.AutoLogoffLastOperation, _lastOperation.ToString());
@@ -923,8 +914,7 @@ namespace Calverel.Common
 
                 if (shouldUpdateState)
                 {
-                    var eventArgs = new AccessArgs(AccessManager.AccessType.AutoLogoff, false);
-                    StateChanged(null, eventArgs);
+                    StateChanged(null, new AccessArgs(AccessManager.AccessType.AutoLogoff, false));
                 }
             }
         }

@@ -322,8 +322,7 @@ namespace Calverel.Common
             try
             {
                 var deriveBytes = new Rfc2898DeriveBytes(password, emptySalt, 1000);
-                var hash = Convert.ToBase64String(deriveBytes.GetBytes(20));
-                return hash;
+                return Convert.ToBase64String(deriveBytes.GetBytes(20));
             }
             catch (Exception e)
             {

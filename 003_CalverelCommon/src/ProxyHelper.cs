@@ -159,8 +159,7 @@ namespace Calverel.Common
                     return null;
                 }
                 var proxyUri = WebRequest.DefaultWebProxy.GetProxy(destination);
-                var proxy = new WebProxy(proxyUri);
-                return proxy;
+                return new WebProxy(proxyUri);
             }
             catch (Exception e)
             {
@@ -187,10 +186,9 @@ namespace Calverel.Common
 
             var customPac = false;
             var errcode = 0;
-            string pac = null;
 
             // Null when the user has no auto-config URL, which skips the first attempt.
-            pac = GetIEProxySettingsUrl();
+            string pac = GetIEProxySettingsUrl();
 
             // try once with pac from system
             if (!success && !string.IsNullOrEmpty(pac))

@@ -90,7 +90,7 @@ namespace Calverel.Common
 
         private static NameValueCollection AcquireAccessToken(string uri, NameValueCollection parameters)
         {
-            var headers = new System.Collections.Generic.Dictionary<string, string>
+            var headers = new Dictionary<string, string>
             {
                 {"oauth_consumer_key", _consumerKey},
                 {"oauth_nonce", MakeNonce()},
@@ -127,9 +127,9 @@ namespace Calverel.Common
         /// Builds the Authorization header for a request made with a stored access token and
         /// secret; data may be null.
         /// </summary>
-        public static string AuthorizeRequest(string oauthToken, string oauthTokenSecret, string method, Uri uri, System.Collections.Generic.Dictionary<string, string> data)
+        public static string AuthorizeRequest(string oauthToken, string oauthTokenSecret, string method, Uri uri, Dictionary<string, string> data)
         {
-            System.Collections.Generic.Dictionary<string, string> headers = new System.Collections.Generic.Dictionary<string, string>
+            Dictionary<string, string> headers = new Dictionary<string, string>
             {
                 {"oauth_consumer_key", _consumerKey},
                 {"oauth_nonce", MakeNonce()},
@@ -140,7 +140,7 @@ namespace Calverel.Common
             };
             // Copies the oauth_ values so that data and query parameters are signed without ending
             // up in the Authorization header.
-            var parameters = new System.Collections.Generic.Dictionary<string, string>(headers);
+            var parameters = new Dictionary<string, string>(headers);
             if (data != null)
             {
                 foreach (var d in data)
@@ -174,15 +174,10 @@ namespace Calverel.Common
         {
             const string chars = "abcdefghijklmnopqrstuvwxyz1234567890";
             char[] charsarr = chars.ToCharArray();
-            byte[] data = new byte[1];
             RNGCryptoServiceProvider crypto = new RNGCryptoServiceProvider();
-            // This first single byte is drawn and then replaced on the next line without being
-            // read.
+            byte[] data = new byte[length];
             crypto.GetNonZeroBytes(data);
-            int datalength = length;
-            data = new byte[datalength];
-            crypto.GetNonZeroBytes(data);
-            var result = new StringBuilder(datalength);
+            var result = new StringBuilder(length);
             foreach (byte b in data)
             {
                 // The modulus is one less than the alphabet length, so the last character is never
@@ -194,11 +189,10 @@ namespace Calverel.Common
 
         private static string MakeNonce()
         {
-            string nonce = MakeRandomString(16);
-            return nonce;
+            return MakeRandomString(16);
         }
 
-        private static string MakeSignature(string method, string baseUri, System.Collections.Generic.Dictionary<string, string> headers)
+        private static string MakeSignature(string method, string baseUri, Dictionary<string, string> headers)
         {
             // Keys are sorted ordinally by name and each pair is joined with an encoded "=" and
             // "&", so the base string is the same for a given set of parameters whatever order
@@ -220,7 +214,7 @@ namespace Calverel.Common
             return Convert.ToBase64String(encryptor.ComputeHash(Encoding.UTF8.GetBytes(signatureBase)));
         }
 
-        private static string HeadersToOAuth(System.Collections.Generic.Dictionary<string, string> headers)
+        private static string HeadersToOAuth(Dictionary<string, string> headers)
         {
             // Values are written as given, so the caller must already have percent-encoded them.
             return "OAuth " + string.Join(",", (from x in headers.Keys select string.Format("{0}=\"{1}\"", x, headers[x])).ToArray());

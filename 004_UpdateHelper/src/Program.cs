@@ -18,10 +18,7 @@ namespace UpdateHelper
                 var parsedArguments = new ArgumentsParser(args);
                 if (parsedArguments.Action == ArgumentsParser.SetPermissionsArg)
                 {
-                    var userSid = parsedArguments.UserSid;
-                    var serviceName = parsedArguments.ServiceName;
-                    var uninstall = parsedArguments.Uninstall;
-                    retVal = PermissionsHelper.SetServicePermissionsForUser(serviceName, userSid, uninstall) ? 0 : 1;
+                    retVal = PermissionsHelper.SetServicePermissionsForUser(parsedArguments.ServiceName, parsedArguments.UserSid, parsedArguments.Uninstall) ? 0 : 1;
                 }
                 else
                 {
