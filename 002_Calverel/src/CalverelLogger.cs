@@ -12,22 +12,22 @@ namespace Calverel
 		{
 		}
 
-		public static void Error(object message, System.Exception exception = null)
+		public static void Error(object message, Exception exception = null)
 		{
 			Log.Error(LOG_TAG, message?.ToString(), exception);
 		}
 
-		public static void Debug(object message, System.Exception exception = null)
+		public static void Debug(object message, Exception exception = null)
 		{
 			Log.Debug(LOG_TAG, message?.ToString(), exception);
 		}
 
-		public static void Fatal(object message, System.Exception exception = null)
+		public static void Fatal(object message, Exception exception = null)
 		{
 			Log.Error(LOG_TAG, message?.ToString(), exception);
 		}
 
-		public static void Info(object message, System.Exception exception = null)
+		public static void Info(object message, Exception exception = null)
 		{
 			Log.Info(LOG_TAG, message?.ToString(), exception);
 		}

@@ -104,7 +104,7 @@ namespace Calverel.Common
         private string FixExtensionForFileName(string fileName)
         {
             // Uses the first pattern's text; the constructor always supplies exactly one.
-            var regex = (RegexList.FirstOrDefault()).ToString();
+            var regex = RegexList.FirstOrDefault().ToString();
             return FixExtensionForFileName(fileName, regex);
         }
     }

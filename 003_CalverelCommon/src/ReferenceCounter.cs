@@ -4,12 +4,12 @@ namespace Calverel.Common
 {
     public class ReferenceCounter<TKey>
     {
-        private readonly Dictionary<TKey, int> _dir;
+        private readonly Dictionary<TKey, int> _counts;
         private readonly object _lock;
 
         public ReferenceCounter(IEqualityComparer<TKey> comparer)
         {
-            _dir = new Dictionary<TKey, int>(comparer);
+            _counts = new Dictionary<TKey, int>(comparer);
             _lock = new object();
         }
 
@@ -17,12 +17,12 @@ namespace Calverel.Common
         {
             lock (_lock)
             {
-                if (!_dir.ContainsKey(oldKey))
+                if (!_counts.ContainsKey(oldKey))
                     return;
 
-                var count = _dir[oldKey];
-                _dir.Remove(oldKey);
-                _dir[newKey] = count;
+                var count = _counts[oldKey];
+                _counts.Remove(oldKey);
+                _counts[newKey] = count;
             }
         }
 
@@ -30,10 +30,10 @@ namespace Calverel.Common
         {
             lock (_lock)
             {
-                if (!_dir.ContainsKey(key))
-                    _dir[key] = 0;
+                if (!_counts.ContainsKey(key))
+                    _counts[key] = 0;
 
-                _dir[key]++;
+                _counts[key]++;
             }
         }
 
@@ -42,13 +42,13 @@ namespace Calverel.Common
         {
             lock (_lock)
             {
-                if (!_dir.ContainsKey(key))
+                if (!_counts.ContainsKey(key))
                     return false;
 
                 // Decrement the counter and check for removal of item
-                if (--_dir[key] == 0)
+                if (--_counts[key] == 0)
                 {
-                    _dir.Remove(key);
+                    _counts.Remove(key);
                     return true;
                 }
 
@@ -60,7 +60,7 @@ namespace Calverel.Common
         {
             lock (_lock)
             {
-                _dir.Clear();
+                _counts.Clear();
             }
         }
 
@@ -68,7 +68,7 @@ namespace Calverel.Common
         {
             lock (_lock)
             {
-                return _dir.ContainsKey(key);
+                return _counts.ContainsKey(key);
             }
         }
     }

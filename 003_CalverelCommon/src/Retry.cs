@@ -64,7 +64,7 @@ namespace Calverel.Common
                 {
                     if (retry > 0)
                     {
-                        System.Threading.Thread.Sleep(sleepTime);
+                        Thread.Sleep(sleepTime);
                         sleepTime *= sleepFactor;
                     }
                     var result = action();
