@@ -20,9 +20,7 @@ namespace Calverel.Common
             _timeoutMs = timeoutMs;
             Headers[HttpRequestHeader.ContentType] = CalverelRequest.ContentType;
             CalverelRequest.AddClientHeadersToRequestHeaders(Headers);
-            var proxy = Proxy;
-            ProxyHelper.SetProxy(ref proxy, uri);
-            Proxy = proxy;
+            Proxy = ProxyHelper.SetProxy(Proxy, uri);
         }
 
         protected override WebRequest GetWebRequest(Uri address)
@@ -40,9 +38,7 @@ namespace Calverel.Common
             var request = WebRequest.Create(uri);
             request.Timeout = CalverelRequest.TimeoutSeconds * 1000;
             CalverelRequest.AddClientHeadersToRequestHeaders(request.Headers);
-            var proxy = request.Proxy;
-            ProxyHelper.SetProxy(ref proxy, uri);
-            request.Proxy = proxy;
+            request.Proxy = ProxyHelper.SetProxy(request.Proxy, uri);
             return request;
         }
     }

@@ -101,12 +101,12 @@ namespace Calverel.Common
 
         #region Public Methods
 
-        public static void SetProxy(ref IWebProxy proxy, string url)
+        /// <summary>
+        /// Returns the proxy found for the URL, or the given one when none is found.
+        /// </summary>
+        public static IWebProxy SetProxy(IWebProxy proxy, string url)
         {
-            var proxyTo = GetProxyForUrl(url);
-
-            if (proxyTo != null)
-                proxy = proxyTo;
+            return GetProxyForUrl(url) ?? proxy;
         }
 
         #endregion
