@@ -88,15 +88,14 @@ namespace Calverel.Common
                 // Success is returned whether or not a token pair came back; a reply without one
                 // leaves _oAuthDict as it was. Only a WebException changes the outcome, mapped to a
                 // code by HandleWebException; other exceptions propagate.
-                if (!XAuthAuthorizer.AcquireAccessToken(XAuthAuthorizer.Call.OtpSendCode, user))
+                if (XAuthAuthorizer.AcquireAccessToken(XAuthAuthorizer.Call.OtpSendCode, user))
                 {
-                    return (int) CalverelErrorCode.Success;
+                    _oAuthDict = new StringDictionary
+                    {
+                        {AccessTokenKey, UsersCache.GetValue(UsersCache.AccessToken)},
+                        {AccessTokenSecret, UsersCache.GetValue(UsersCache.AccessSecret)}
+                    };
                 }
-                _oAuthDict = new StringDictionary
-                {
-                    {AccessTokenKey, UsersCache.GetValue(UsersCache.AccessToken)},
-                    {AccessTokenSecret, UsersCache.GetValue(UsersCache.AccessSecret)}
-                };
 
                 return (int) CalverelErrorCode.Success;
             }
